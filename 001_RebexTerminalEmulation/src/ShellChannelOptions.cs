@@ -14,6 +14,7 @@ namespace Rebex.TerminalEmulation
 		Shell = 1,
 		Terminal = 2,
 		RemoteExecute = 4,
-		AwaitingPrompt = 8
+		AwaitingPrompt = 8,
+		None = 0
 	}
 }

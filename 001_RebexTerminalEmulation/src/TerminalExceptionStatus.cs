@@ -44,6 +44,11 @@ namespace Rebex.TerminalEmulation
 		/// An operation timed out.
 		/// </summary>
 		Timeout,
+
+		/// <summary>
+		/// The terminal emulation reached an invalid internal state.
+		/// </summary>
+		InternalErrorTerminalEmulation,
 	}
 	#endregion
 }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Security.Permissions;
 using System.Diagnostics;
 using System.Threading;
+using cYRlxwZ;
 
 
 namespace Rebex.TerminalEmulation

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using Rebex.TerminalEmulation;
+using Rebex.TerminalEmulation.Core;
 using Rebex.TerminalEmulation.Text;
 
 namespace Rebex.TerminalEmulation.Channels
@@ -80,10 +81,10 @@ namespace Rebex.TerminalEmulation.Channels
 					array[i] = (byte)i;
 				}
 				this._encoding.GetChars(array, 0, 256, this._byteToChar, 0);
-				this._encodingType = ChannelEncodingType.EightBit;
+				this._encodingType = TextEncodingMode.EightBit;
 				return;
 			}
-			this._encodingType = ChannelEncodingType.UTF8;
+			this._encodingType = TextEncodingMode.UTF8;
 		}
 
 		public int Receive(StringBuilder output)
@@ -108,8 +109,8 @@ namespace Rebex.TerminalEmulation.Channels
 			{
 				char c = '\0';
 				bool skip = false;
-				ChannelEncodingType encodingType = this._encodingType;
-				if (encodingType != ChannelEncodingType.UTF8)
+				TextEncodingMode encodingType = this._encodingType;
+				if (encodingType != TextEncodingMode.UTF8)
 				{
 					c = this._byteToChar[(int)this._buffer[position]];
 					position++;
@@ -286,7 +287,7 @@ namespace Rebex.TerminalEmulation.Channels
 
 		private Encoding _encoding;
 
-		internal ChannelEncodingType _encodingType;
+		internal TextEncodingMode _encodingType;
 
 		private readonly byte[] _buffer = new byte[16384];
 

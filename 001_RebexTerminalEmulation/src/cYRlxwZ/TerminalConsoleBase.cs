@@ -2,10 +2,12 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using Rebex.TerminalEmulation;
+using Rebex.TerminalEmulation.Core;
+using Rebex.TerminalEmulation.Utilities;
 
 namespace cYRlxwZ {
-    internal class CCwPSSZ:bEktWr {
-        private AQWjGGZ _buffering;
+    internal class TerminalConsoleBase : IDisposable {
+        private AutoWrapLevel _buffering;
         private int _scrolled;
         private TerminalCell[] _original;
         private Point _cursorOriginal;
@@ -23,11 +25,11 @@ namespace cYRlxwZ {
             }
         }
 
-        public void czwXoOZ() {
+        public void Dispose() {
             DisposeBrushes();
         }
 
-        public void AguntyZ(TerminalOptions options) {
+        public void Reset(TerminalOptions options) {
             _options = options;
         }
 
@@ -39,7 +41,7 @@ namespace cYRlxwZ {
         private int _position;
         private TerminalCell[] _cells;
         private TerminalCell[] _cellsBack;
-        private AkrgKKZ _activeBuffer;
+        private ScreenBufferMode _activeBuffer;
         private readonly System.Collections.ArrayList _history;
         private int _historyMax;
         private TerminalCell[] _empty;
@@ -51,21 +53,21 @@ namespace cYRlxwZ {
         private int _foreIndex;
         private int _backIndex;
         private ConsoleUnderline _underline;
-        private CbfEIqZ _intensity;
-        private BHHTRVZ _blink;
+        private TextIntensity _intensity;
+        private TextBlinkMode _blink;
         private bool _italic;
         private TerminalPalette _palette;
         private BUPnemZ[] _brushes = new BUPnemZ[16];
         private System.Drawing.Rectangle[] _rectangles = new System.Drawing.Rectangle[4];
 
-        public CCwPSSZ(int width, int height) {
+        public TerminalConsoleBase(int width, int height) {
             _cursor = new Point(0, 0);
             _foreIndex = 7;
-            nsVZRZ = TerminalPalette.Ansi;
+            Palette = TerminalPalette.Ansi;
             _cells = new TerminalCell[0];
             _cellsBack = new TerminalCell[0];
             _original = new TerminalCell[0];
-            _buffering = (AQWjGGZ)(-1);
+            _buffering = (AutoWrapLevel)(-1);
             ResizeBuffers(width, height);
             _history = new System.Collections.ArrayList();
             _cursorVisible = true;
@@ -81,7 +83,7 @@ namespace cYRlxwZ {
             cell.Italic = false;
             cell.Underline = ConsoleUnderline.None;
             cell.Bold = false;
-            cell.bnGJBwZ = false;
+            cell.Blink = false;
             var cells = new TerminalCell[count];
             for (int i = 0; i < count; i++) cells[i] = cell;
             return cells;
@@ -107,7 +109,7 @@ namespace cYRlxwZ {
         }
 
         public void bQTEOi(int width, int height) {
-            AQWjGGZ buffering;
+            AutoWrapLevel buffering;
             lock (_sync) {
                 // Resizing is requested from the remote side. The current lock is released around
                 // the callback and then taken again with the same mode, so the handler can run
@@ -127,7 +129,7 @@ namespace cYRlxwZ {
             }
         }
 
-        public void cENdMd(int width, int height) {
+        public void Resize(int width, int height) {
             lock (_sync) {
                 // A direct resize is only allowed while the buffer is unlocked. The selection is
                 // dropped because its coordinates may no longer fit the new size.
@@ -171,7 +173,7 @@ namespace cYRlxwZ {
                     // In the alternate buffer, history also holds the normal screen's rows, and
                     // NgllG removes exactly _height of them when switching back. Each added screen
                     // row therefore gets an empty history row to keep that count balanced.
-                    if (_activeBuffer == AkrgKKZ.Alternate) {
+                    if (_activeBuffer == ScreenBufferMode.Alternate) {
                         _history.Insert(0, new TerminalCell[0]);
                     }
                 }
@@ -186,7 +188,7 @@ namespace cYRlxwZ {
             _height = height;
         }
 
-        public TerminalPalette nsVZRZ {
+        public TerminalPalette Palette {
             get { return _palette; }
             set {
                 if (value == null)
@@ -221,13 +223,13 @@ namespace cYRlxwZ {
         /// </summary>
         internal Color cxvPAA {
             get {
-                if (_options == null || _options.ColorScheme == ConsoleColorScheme.Native)
+                if (_options == null || _options.ColorScheme == ColorScheme.Color)
                     return _palette.GetColor(_backIndex);
 
                 FontStyle style;
                 int foreground = _foreIndex;
                 int background = _backIndex;
-                _options.BjNQYR(_palette, _italic, _underline, _intensity == CbfEIqZ.Bold, _blink != BHHTRVZ.None, ref foreground, ref background, out style);
+                _options.BjNQYR(_palette, _italic, _underline, _intensity == TextIntensity.Bold, _blink != TextBlinkMode.None, ref foreground, ref background, out style);
 
                 return _palette.GetColor(background);
             }
@@ -238,12 +240,12 @@ namespace cYRlxwZ {
             set { _underline = value; }
         }
 
-        public CbfEIqZ BEvWUUZ {
+        public TextIntensity BEvWUUZ {
             get { return _intensity; }
             set { _intensity = value; }
         }
 
-        public BHHTRVZ bnGJBwZ {
+        public TextBlinkMode bnGJBwZ {
             get { return _blink; }
             set { _blink = value; }
         }
@@ -301,7 +303,7 @@ namespace cYRlxwZ {
             }
         }
 
-        public int birdcm {
+        public int HistoryMaxLength {
             get { return _historyMax; }
             set {
                 // The view is scrolled back to the live screen first, so _position cannot point
@@ -315,7 +317,7 @@ namespace cYRlxwZ {
                     max = _historyMax = value;
                     // In the alternate buffer, the saved normal screen takes _height extra history
                     // entries, which must survive the trim.
-                    if (_activeBuffer == AkrgKKZ.Alternate)
+                    if (_activeBuffer == ScreenBufferMode.Alternate)
                         max += _height;
                     if (_history.Count > max) {
                         ClearSelection();
@@ -386,7 +388,7 @@ namespace cYRlxwZ {
                 return;
             int minY = -_history.Count;
             int maxY = minY;
-            if (_activeBuffer != AkrgKKZ.Normal) {
+            if (_activeBuffer != ScreenBufferMode.Normal) {
                 if (_selectionStart.Y >= 0) {
                     minY = 0;
                 }
@@ -398,13 +400,13 @@ namespace cYRlxwZ {
             _selectionEnd.Y -= scrolled;
             if (_selectionStart.Y < minY) {
                 _selectionStart.Y = minY;
-                if (_selection == TextSelectionMode.Paragraph) {
+                if (_selection == TextSelectionMode.Standard) {
                     _selectionStart.X = 0;
                 }
             }
             if (_selectionEnd.Y < maxY) {
                 _selectionEnd.Y = maxY;
-                if (_selection == TextSelectionMode.Paragraph) {
+                if (_selection == TextSelectionMode.Standard) {
                     _selectionEnd.X = 0;
                 }
             }
@@ -417,7 +419,7 @@ namespace cYRlxwZ {
             if ((int)_selection >= 0) {
                 // Invalidating inside a locked session would be lost in the snapshot diff, so the
                 // lock is ended, the area repainted, and the lock begun again in the same mode.
-                AQWjGGZ buffering = _buffering;
+                AutoWrapLevel buffering = _buffering;
                 if ((int)buffering >= 0) {
                     biAeXvZ();
                 }
@@ -541,7 +543,7 @@ namespace cYRlxwZ {
                 if ((int)_buffering >= 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is locked.");
                 if ((startCell == _selectionStart) && (stopCell == _selectionEnd))
                     return;
-                TextSelectionMode selection = block ? TextSelectionMode.Block : TextSelectionMode.Paragraph;
+                TextSelectionMode selection = block ? TextSelectionMode.Block : TextSelectionMode.Standard;
                 if ((startCell.Y > stopCell.Y) || (startCell.Y == stopCell.Y && startCell.X >= stopCell.X)) {
                     selection = (TextSelectionMode)(-1);
                 }
@@ -551,7 +553,7 @@ namespace cYRlxwZ {
                     } else {
                         InvalidateSelection(_selectionStart, _selectionEnd);
                     }
-                } else if (_selection == TextSelectionMode.Paragraph) {
+                } else if (_selection == TextSelectionMode.Standard) {
                     // When the old and new paragraph ranges do not overlap, both are repainted in
                     // full. Otherwise only the four edge deltas are repainted.
                     if ((startCell.Y > _selectionEnd.Y) || ((startCell.Y == _selectionEnd.Y) && (startCell.X >= _selectionEnd.X)) || (stopCell.Y < _selectionStart.Y || (stopCell.Y == _selectionStart.Y) && (stopCell.X <= _selectionStart.X))) {
@@ -618,9 +620,9 @@ namespace cYRlxwZ {
             }
         }
 
-        public void bNVhrT(AQWjGGZ buffering) {
-            if (buffering == AQWjGGZ.Auto)
-                buffering = AQWjGGZ.Normal;
+        public void bNVhrT(AutoWrapLevel buffering) {
+            if (buffering == AutoWrapLevel.Auto)
+                buffering = AutoWrapLevel.Normal;
             int y, x;
             TerminalCell[] row;
             int count;
@@ -665,8 +667,8 @@ namespace cYRlxwZ {
                 // anything called from here, such as the redraw hooks, sees the buffer as
                 // unlocked.
                 if ((int)_buffering < 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is not locked.");
-                AQWjGGZ buffering = _buffering;
-                _buffering = (AQWjGGZ)(-1);
+                AutoWrapLevel buffering = _buffering;
+                _buffering = (AutoWrapLevel)(-1);
                 if (_historyCountOriginal != _history.Count) {
                     bQTvceZ();
                 }
@@ -728,8 +730,9 @@ namespace cYRlxwZ {
                     // The loop runs one step past the last column and treats that step as
                     // unchanged. This closes any run of changed cells that reaches the right edge.
                     for (int x = 0; x <= _width; x++) {
+                        bool cellIsSame;
                         if (x < _width) {
-                            bool cellIsSame = false;
+                            cellIsSame = false;
                             // Cursor cells are always counted as changed, because the cursor may
                             // have moved or blinked without the cell content changing.
                             if ((!isCursor) || ((x != _cursor.X) && (x != _cursorOriginal.X))) {
@@ -741,7 +744,7 @@ namespace cYRlxwZ {
                                     // it.
                                     if (newCell.Character == ' ') {
                                         cellIsSame = true;
-                                    } else if (newCell.ForeColor == oldCell.ForeColor && newCell.Bold == oldCell.Bold && newCell.Italic == oldCell.Italic && newCell.Underline == oldCell.Underline && newCell.bnGJBwZ == oldCell.bnGJBwZ) {
+                                    } else if (newCell.ForeColor == oldCell.ForeColor && newCell.Bold == oldCell.Bold && newCell.Italic == oldCell.Italic && newCell.Underline == oldCell.Underline && newCell.Blink == oldCell.Blink) {
                                         cellIsSame = true;
                                     }
                                 }
@@ -814,7 +817,7 @@ namespace cYRlxwZ {
             empty.Italic = false;
             empty.Underline = ConsoleUnderline.None;
             empty.Bold = false;
-            empty.bnGJBwZ = false;
+            empty.Blink = false;
             int index = (y * _width) + x;
             for (int j = 0; j < height; j++) {
                 for (int i = 0; i < width; i++) {
@@ -982,7 +985,7 @@ namespace cYRlxwZ {
                     cNTTMY();
                     _cursorVisible = cursorVisible;
                 }
-                if (_activeBuffer == AkrgKKZ.Normal) {
+                if (_activeBuffer == ScreenBufferMode.Normal) {
                     if (_historyMax > 0) {
                         _history.Insert(0, GetTrimmedRow(0));
                     }
@@ -1007,7 +1010,7 @@ namespace cYRlxwZ {
                     }
                     _scrolled++;
                 } else {
-                    if (_activeBuffer == AkrgKKZ.Normal) {
+                    if (_activeBuffer == ScreenBufferMode.Normal) {
                         _cursor.Y--;
                         _position++;
                         ScrollSelection(1);
@@ -1041,21 +1044,21 @@ namespace cYRlxwZ {
         /// history, which relies on history growing only by those rows while alternate, as
         /// ResizeBuffers arranges.
         /// </summary>
-        public void NgllG(AkrgKKZ buffer, bool clear) {
+        public void NgllG(ScreenBufferMode buffer, bool clear) {
             lock (_sync) {
                 if ((int)_buffering < 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is not locked.");
                 if (_activeBuffer == buffer)
                     return;
                 switch (buffer) {
-                    case AkrgKKZ.Normal:
-                    case AkrgKKZ.Alternate: {
-                        AQWjGGZ buffering = _buffering;
+                    case ScreenBufferMode.Normal:
+                    case ScreenBufferMode.Alternate: {
+                        AutoWrapLevel buffering = _buffering;
                         // The lock is cycled to flush pending redraws and the selection before the
                         // contents are swapped. Mode 0 or 1 is entered again as Normal.
                         if ((int)buffering <= 1) {
                             biAeXvZ();
                             ClearSelection();
-                            bNVhrT(AQWjGGZ.Normal);
+                            bNVhrT(AutoWrapLevel.Normal);
                         } else if ((_scrolled > 0 && _scrolled < _height) || (int)_selection >= 0) {
                             biAeXvZ();
                             ClearSelection();
@@ -1066,7 +1069,7 @@ namespace cYRlxwZ {
                             _position = 0;
                             bufferChanged = true;
                         }
-                        if (buffer == AkrgKKZ.Alternate) {
+                        if (buffer == ScreenBufferMode.Alternate) {
                             if (_history.Count < (_historyMax - 1)) {
                                 bufferChanged = true;
                             }
@@ -1154,11 +1157,11 @@ namespace cYRlxwZ {
             }
         }
 
-        public int byGiNX {
+        public int Height {
             get { return _height; }
         }
 
-        public int BpXbGj {
+        public int Width {
             get { return _width; }
         }
 
@@ -1209,8 +1212,8 @@ namespace cYRlxwZ {
                 cell.ForeColor = _foreIndex;
                 cell.Italic = _italic;
                 cell.Underline = _underline;
-                cell.Bold = (_intensity == CbfEIqZ.Bold);
-                cell.bnGJBwZ = (_blink != BHHTRVZ.None);
+                cell.Bold = (_intensity == TextIntensity.Bold);
+                cell.Blink = (_blink != TextBlinkMode.None);
                 for (int i = 0; i < s.Length; i++) {
                     char c = s[i];
                     bool newLine = false;
@@ -1375,7 +1378,7 @@ namespace cYRlxwZ {
         public void DaDvz(System.Drawing.Graphics graphics, TerminalFont font, int x1, int y1, int width, int height) {
             lock (_sync) {
                 BUPnemZ defaultBrush = _brushes[0];
-                if (_options.ColorScheme != ConsoleColorScheme.Native) {
+                if (_options.ColorScheme != ColorScheme.Color) {
                     int foreground = 0;
                     int background = 0;
                     FontStyle style;
@@ -1397,7 +1400,7 @@ namespace cYRlxwZ {
                 try {
                     bkdGQFZ.CHDqSt(hdc, 6);
                     bkdGQFZ.BkxQfb(hdc, 2);
-                    font.AXQZWeZ();
+                    font.ResetState();
                     int charW = font.Width;
                     int charH = font.Height;
                     // A negative index means the row comes from history. The history row is
@@ -1417,7 +1420,7 @@ namespace cYRlxwZ {
                             }
                         }
                         if ((y < 0) || (y >= _height)) {
-                            font.AedVBpZ(hdc, x * charW, y * charH, width, defaultBrush);
+                            font.FillCells(hdc, x * charW, y * charH, width, defaultBrush);
                         } else {
                             bool isCursor = _cursorVisible && (int)_buffering <= 0 && (y == _cursor.Y + _position);
 
@@ -1438,7 +1441,7 @@ namespace cYRlxwZ {
                             }
                             for (int i = 0; i < width; i++) {
                                 if (x < 0) {
-                                    font.AedVBpZ(hdc, x * charW, y * charH, Math.Min(width, -x), defaultBrush);
+                                    font.FillCells(hdc, x * charW, y * charH, Math.Min(width, -x), defaultBrush);
                                     i = -x;
                                     if (i >= width)
                                         break;
@@ -1447,7 +1450,7 @@ namespace cYRlxwZ {
                                 TerminalCell cell;
                                 if (index >= 0) {
                                     if (x >= _width) {
-                                        font.AedVBpZ(hdc, x * charW, y * charH, width - i, defaultBrush);
+                                        font.FillCells(hdc, x * charW, y * charH, width - i, defaultBrush);
                                         continue;
                                     }
                                     cell = _cells[index + i];
@@ -1458,10 +1461,10 @@ namespace cYRlxwZ {
                                 }
                                 int foreground = cell.ForeColor;
                                 int background = cell.BackColor;
-                                if (_options.ColorScheme == ConsoleColorScheme.Native) {
-                                    customStyle = _options.BVsHhaZ(cell.Italic, cell.Underline, cell.Bold, cell.bnGJBwZ);
+                                if (_options.ColorScheme == ColorScheme.Color) {
+                                    customStyle = _options.BVsHhaZ(cell.Italic, cell.Underline, cell.Bold, cell.Blink);
                                 } else {
-                                    _options.BjNQYR(_palette, cell.Italic, cell.Underline, cell.Bold, cell.bnGJBwZ, ref foreground, ref background, out customStyle);
+                                    _options.BjNQYR(_palette, cell.Italic, cell.Underline, cell.Bold, cell.Blink, ref foreground, ref background, out customStyle);
                                 }
                                 bool iscur = false;
                                 bool issel = false;
@@ -1529,11 +1532,11 @@ namespace cYRlxwZ {
                                         } else {
                                             cell2 = rowCells[x + size];
                                         }
-                                        if (cell2.Character != c || cell2.Underline != cell.Underline || cell2.bnGJBwZ != cell.bnGJBwZ || cell2.BackColor != cell.BackColor) {
+                                        if (cell2.Character != c || cell2.Underline != cell.Underline || cell2.Blink != cell.Blink || cell2.BackColor != cell.BackColor) {
                                             break;
                                         }
                                     }
-                                    font.AedVBpZ(hdc, x * charW, y * charH, size, backBrush);
+                                    font.FillCells(hdc, x * charW, y * charH, size, backBrush);
                                     x += size;
                                     i += size - 1;
                                 } else {
@@ -1551,7 +1554,7 @@ namespace cYRlxwZ {
                                         }
                                         currentForeground = foreground;
                                     }
-                                    font.CEcKuwZ(hdc, c, x * charW, y * charH, customStyle, forBrush, backBrush);
+                                    font.DrawChar(hdc, c, x * charW, y * charH, customStyle, forBrush, backBrush);
                                     x++;
                                 }
                             }
@@ -1796,21 +1799,21 @@ namespace cYRlxwZ {
         }
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
-        public void CeZLgNZ(System.IO.Stream output, TerminalCaptureFormat format, TerminalCaptureOptions options, TerminalFont font, bBvoEXZ buffer) {
+        public void SaveConsoleToStream(System.IO.Stream output, TerminalCaptureFormat format, TerminalCaptureOptions options, TerminalFont font, BufferType buffer) {
             lock (_sync) {
                 if (output == null)
                     throw new ArgumentNullException("output");
                 if ((int)_buffering >= 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is locked.");
                 TerminalCell[] cells;
                 switch (buffer) {
-                    case bBvoEXZ.Buffer:
+                    case BufferType.Buffer:
                         cells = _cells;
                         break;
-                    case bBvoEXZ.BackBuffer:
+                    case BufferType.BackBuffer:
                         cells = _cellsBack;
                         break;
                     default:
-                        throw wWGvS.CFNjYx.CqgYAsZ("buffer", buffer, "Argument is out of range of valid values.");
+                        throw ExceptionUtility.ArgumentOutOfRange("buffer", buffer, "Argument is out of range of valid values.");
                 }
                 // The cursor is hidden during capture unless the options ask to keep it. The
                 // finally block restores the visibility saved here.
@@ -1846,7 +1849,7 @@ namespace cYRlxwZ {
                             SaveImage(output, font, ImageFormat.Tiff);
                             break;
                         default:
-                            throw wWGvS.CFNjYx.CqgYAsZ("format", format, "Unknown capture format.");
+                            throw ExceptionUtility.ArgumentOutOfRange("format", format, "Unknown capture format.");
                     }
                 } finally {
                     _cursorVisible = _cursorVisibleOriginal;
