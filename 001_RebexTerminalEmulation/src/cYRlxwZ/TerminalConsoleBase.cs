@@ -943,12 +943,11 @@ namespace cYRlxwZ {
 
         /// <summary>
         /// This returns the row without trailing blank cells on the default background, for storing
-        /// in history. Column 0 is never checked, so a row with content only in column 0 is stored
-        /// as empty.
+        /// in history.
         /// </summary>
         private TerminalCell[] GetTrimmedRow(int row) {
             int offset = row * _width;
-            for (int x = _width - 1; x > 0; x--) {
+            for (int x = _width - 1; x >= 0; x--) {
                 if ((_cells[offset + x].Character != ' ') || (_cells[offset + x].BackColor != 0)) {
                     TerminalCell[] line = new TerminalCell[x + 1];
                     Array.Copy(_cells, offset, line, 0, x + 1);
