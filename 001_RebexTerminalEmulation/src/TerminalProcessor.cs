@@ -12,7 +12,7 @@ namespace Rebex.TerminalEmulation
 	/// The core of the emulation: receives data from the channel, interprets it onto the console
 	/// and sends the text and keys of the user.
 	/// </summary>
-	internal class TerminalProcessor
+	internal partial class TerminalProcessor
 	{
 		private readonly TerminalConsoleBase _console;
 		private readonly ShellChannelAdapter _adapter = new ShellChannelAdapter();
@@ -44,6 +44,7 @@ namespace Rebex.TerminalEmulation
 				_options = value;
 				_adapter.SetOptions(value);
 				_filter = new ControlSequenceFilter(value);
+				ResetParser();
 			}
 		}
 
@@ -124,7 +125,7 @@ namespace Rebex.TerminalEmulation
 			_console.bNVhrT(AutoWrapLevel.Normal);
 			try
 			{
-				_console.ByklbC(stripped);
+				Interpret(raw);
 			}
 			finally
 			{
@@ -139,15 +140,6 @@ namespace Rebex.TerminalEmulation
 		{
 			SynchronizeSize();
 			_adapter.Send(text);
-		}
-
-		/// <summary>
-		/// Sends the key to the channel.
-		/// </summary>
-		public void Send(ConsoleKeyInfo key)
-		{
-			if (key.KeyChar != '\0')
-				Send(key.KeyChar.ToString());
 		}
 	}
 }

@@ -208,12 +208,15 @@ namespace Rebex.TerminalEmulation.Decoding
 				_clearCachedData = false;
 				_lastCsiSequence.Length = 0;
 			}
-			// In the VT path, Pick escapes skip their argument characters here. After the count
-			// reaches zero the state stays AwaitingNChars, so later characters reach the inner
-			// switch's default case.
+			// In the VT path, Pick escapes skip their argument characters here; after the last one
+			// the decoder is back in the data state.
 			if (_state == DecoderState.AwaitingNChars && _awaitingNChars > 0)
 			{
 				_awaitingNChars--;
+				if (_awaitingNChars == 0)
+				{
+					_state = DecoderState.Data;
+				}
 				return true;
 			}
 			// While control-code display is on, everything except ESC passes through as content,
@@ -479,19 +482,28 @@ namespace Rebex.TerminalEmulation.Decoding
 			}
 		}
 
+		/// <summary>
+		/// The last argument character of a Wyse escape ends it; the next character is data.
+		/// </summary>
 		private DecoderState CompleteAwaitedChars()
 		{
-			throw new NotSupportedException();
+			return DecoderState.Data;
 		}
 
+		/// <summary>
+		/// The awaited terminator of a Wyse escape ends it; the next character is data.
+		/// </summary>
 		private DecoderState CompleteAwaitedChar(char ch)
 		{
-			throw new NotSupportedException();
+			return DecoderState.Data;
 		}
 
+		/// <summary>
+		/// Any other Wyse escape is the ESC and one character; the next character is data.
+		/// </summary>
 		private DecoderState ProcessWyseEscape(char ch)
 		{
-			throw new NotSupportedException();
+			return DecoderState.Data;
 		}
 
 		private readonly StringBuilder _builder = new StringBuilder();
