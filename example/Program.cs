@@ -20,7 +20,7 @@ class Program
 			Console.WriteLine("Expect string: {0}", terminal.Expect("HELLO FROM THE SHELL", 5000));
 			Console.WriteLine("ReceivedData: {0}", terminal.ReceivedData.Trim());
 
-			terminal.SendToServer("expr 6 \\* 7\n");
+			terminal.SendToServer("printf '\\033[1;31m%s\\033[0m\\n' $(expr 6 \\* 7)\n");
 			Match match = terminal.Expect(new Regex(@"^\d+\r?$", RegexOptions.Multiline), 5000);
 			Console.WriteLine("Expect regex: {0} -> {1}", match.Success, match.Value.Trim());
 			terminal.Process(500);

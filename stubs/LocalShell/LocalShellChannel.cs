@@ -166,8 +166,9 @@ namespace Stubs.LocalShell
 					_process.Kill();
 				_process.WaitForExit(1000);
 			}
-			catch (InvalidOperationException)
+			catch (SystemException)
 			{
+				// The command exited between the check and the kill.
 			}
 		}
 
