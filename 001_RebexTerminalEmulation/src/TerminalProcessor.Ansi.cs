@@ -529,10 +529,9 @@ namespace Rebex.TerminalEmulation
 			int x = _console.bLWsjDZ;
 			int y = _console.AAnerBZ;
 			int rest = _console.Width - x;
-			if (count >= rest)
-				_console.AydqFdZ(x, y, rest, 1);
-			else
+			if (count < rest)
 				_console.luCsnZ(x, y, rest - count, 1, x + count, y);
+			_console.AydqFdZ(x, y, Math.Min(count, rest), 1);
 		}
 
 		private void DeleteCharacters(int count)
@@ -540,15 +539,16 @@ namespace Rebex.TerminalEmulation
 			int x = _console.bLWsjDZ;
 			int y = _console.AAnerBZ;
 			int rest = _console.Width - x;
-			if (count >= rest)
-				_console.AydqFdZ(x, y, rest, 1);
-			else
+			if (count < rest)
 				_console.luCsnZ(x + count, y, rest - count, 1, x, y);
+			count = Math.Min(count, rest);
+			_console.AydqFdZ(x + rest - count, y, count, 1);
 		}
 
 		/// <summary>
 		/// Scrolls the part of the scroll region from the top row down to its bottom by the count:
-		/// up moves the rows up and blanks the bottom ones, down the other way.
+		/// up moves the rows up and blanks the bottom ones, down the other way. The move erases only
+		/// the rows it uncovers, so the freed rows are blanked here.
 		/// </summary>
 		private void ScrollRegion(int top, int count, bool up)
 		{
@@ -556,12 +556,15 @@ namespace Rebex.TerminalEmulation
 			int rows = _console.bPYaKY - top + 1;
 			if (rows <= 0)
 				return;
-			if (count >= rows)
-				_console.AydqFdZ(0, top, width, rows);
-			else if (up)
-				_console.luCsnZ(0, top + count, width, rows - count, 0, top);
-			else
-				_console.luCsnZ(0, top, width, rows - count, 0, top + count);
+			count = Math.Min(count, rows);
+			if (count < rows)
+			{
+				if (up)
+					_console.luCsnZ(0, top + count, width, rows - count, 0, top);
+				else
+					_console.luCsnZ(0, top, width, rows - count, 0, top + count);
+			}
+			_console.AydqFdZ(0, up ? top + rows - count : top, width, count);
 		}
 
 		private void InsertLines(int count)
