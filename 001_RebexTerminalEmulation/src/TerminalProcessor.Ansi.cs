@@ -112,13 +112,8 @@ namespace Rebex.TerminalEmulation
 					}
 					return;
 				case ParserState.Arguments:
-					_sequence.Append(c);
-					if (_sequence.Length == _argumentCount)
-					{
-						_state = ParserState.Ground;
-						Flush();
+					if (CollectArgument(c))
 						PickEscape(_escape, _sequence.ToString());
-					}
 					return;
 			}
 
@@ -160,6 +155,20 @@ namespace Rebex.TerminalEmulation
 					}
 					return;
 			}
+		}
+
+		/// <summary>
+		/// Collects an argument character of an escape; returns true when the escape is complete,
+		/// after its count of characters or at one of its end characters.
+		/// </summary>
+		private bool CollectArgument(char c)
+		{
+			_sequence.Append(c);
+			if (_state == ParserState.Arguments ? _sequence.Length < _argumentCount : _argumentEnd.IndexOf(c) < 0)
+				return false;
+			_state = ParserState.Ground;
+			Flush();
+			return true;
 		}
 
 		private void Print(char c)

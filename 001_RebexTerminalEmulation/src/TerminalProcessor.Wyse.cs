@@ -17,22 +17,9 @@ namespace Rebex.TerminalEmulation
 					WyseEscapeStart(c);
 					return;
 				case ParserState.Arguments:
-					_sequence.Append(c);
-					if (_sequence.Length == _argumentCount)
-					{
-						_state = ParserState.Ground;
-						Flush();
-						WyseEscape(_escape, _sequence.ToString());
-					}
-					return;
 				case ParserState.ArgumentsUntil:
-					_sequence.Append(c);
-					if (_argumentEnd.IndexOf(c) >= 0)
-					{
-						_state = ParserState.Ground;
-						Flush();
+					if (CollectArgument(c))
 						WyseEscape(_escape, _sequence.ToString());
-					}
 					return;
 			}
 
