@@ -8,8 +8,10 @@
  * GpFont handles that Font.ToHfont() returns under Mono.
  *
  * Only the entry points the library calls are here; the per-DC state (colors, background mode,
- * text alignment, selected font) is kept in a small table keyed by the DC handle.
+ * text alignment, selected font) is kept in a small table keyed by the DC handle. A lock guards
+ * the object list and the table, since captures may run on several threads.
  */
+#include <pthread.h>
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
@@ -65,21 +67,26 @@ typedef struct Object {
 } Object;
 
 static Object *objects;
+static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 
 static Object *find_object(void *handle)
 {
-	for (Object *o = objects; o; o = o->next)
-		if (o == handle)
-			return o;
-	return NULL;
+	Object *o;
+	pthread_mutex_lock(&lock);
+	for (o = objects; o && o != handle; o = o->next)
+		;
+	pthread_mutex_unlock(&lock);
+	return o;
 }
 
 static Object *new_object(int kind)
 {
 	Object *o = calloc(1, sizeof(Object));
 	o->kind = kind;
+	pthread_mutex_lock(&lock);
 	o->next = objects;
 	objects = o;
+	pthread_mutex_unlock(&lock);
 	return o;
 }
 
@@ -95,22 +102,26 @@ static DcState dcs[MAX_DC];
 
 static DcState *dc_state(void *hdc)
 {
-	DcState *free_slot = NULL;
+	DcState *slot = NULL;
+	pthread_mutex_lock(&lock);
 	for (int i = 0; i < MAX_DC; i++) {
-		if (dcs[i].hdc == hdc)
+		if (dcs[i].hdc == hdc) {
+			pthread_mutex_unlock(&lock);
 			return &dcs[i];
-		if (!dcs[i].hdc && !free_slot)
-			free_slot = &dcs[i];
+		}
+		if (!dcs[i].hdc && !slot)
+			slot = &dcs[i];
 	}
-	if (!free_slot)
-		free_slot = &dcs[0];
-	free_slot->hdc = hdc;
-	free_slot->text = 0x000000;
-	free_slot->back = 0xFFFFFF;
-	free_slot->bk_mode = OPAQUE;
-	free_slot->align = 0;
-	free_slot->font = NULL;
-	return free_slot;
+	if (!slot)
+		slot = &dcs[0];
+	slot->hdc = hdc;
+	slot->text = 0x000000;
+	slot->back = 0xFFFFFF;
+	slot->bk_mode = OPAQUE;
+	slot->align = 0;
+	slot->font = NULL;
+	pthread_mutex_unlock(&lock);
+	return slot;
 }
 
 static uint32_t argb(uint32_t colorref)
@@ -226,16 +237,21 @@ void *CreatePatternBrush(void *bitmap)
 
 int DeleteObject(void *obj)
 {
+	Object *o = NULL;
+	pthread_mutex_lock(&lock);
 	for (Object **p = &objects; *p; p = &(*p)->next) {
 		if (*p == obj) {
-			Object *o = *p;
+			o = *p;
 			*p = o->next;
-			free(o->bits);
-			free(o);
-			return 1;
+			break;
 		}
 	}
-	return 0;
+	pthread_mutex_unlock(&lock);
+	if (!o)
+		return 0;
+	free(o->bits);
+	free(o);
+	return 1;
 }
 
 int FillRect(void *hdc, const RECT *rc, void *brush)
