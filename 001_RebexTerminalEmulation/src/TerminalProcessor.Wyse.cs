@@ -1,4 +1,3 @@
-using System;
 using Rebex.TerminalEmulation.Core;
 
 namespace Rebex.TerminalEmulation
