@@ -646,10 +646,11 @@ namespace cYRlxwZ {
                             x = -1 - x;
                             if (x < _history.Count) {
                                 row = (TerminalCell[])_history[x];
-                                count = row.Length;
+                                count = Math.Min(row.Length, _width);
                                 // History rows are trimmed and may be shorter than _width, so the
                                 // rest of the snapshot row is padded with blank cells. Without the
                                 // padding, stale cells from an earlier snapshot would be compared.
+                                // Rows stored before the width shrank are cut to _width.
                                 Array.Copy(row, 0, _original, y * _width, count);
                                 Array.Copy(_empty, 0, _original, y * _width + count, _width - count);
                             } else {
@@ -864,7 +865,7 @@ namespace cYRlxwZ {
                         // that it is not applied twice.
                         _cursorOriginal.Y -= _scrolled;
                         _scrolled = 0;
-                        if ((_cursorOriginal.X >= 0) && (_cursorOriginal.Y >= 0) && (_cursorOriginal.X < (x + width)) && (_cursorOriginal.Y < (y + height))) {
+                        if ((_cursorOriginal.X >= x) && (_cursorOriginal.Y >= y) && (_cursorOriginal.X < (x + width)) && (_cursorOriginal.Y < (y + height))) {
                             _cursorVisibleOriginal = false;
                         }
                     }
@@ -1687,9 +1688,10 @@ namespace cYRlxwZ {
                         // break.
                         writer.Write("\x001b[m{0}\r\n", cells2.Length == 0 ? "" : "\b");
                     }
-                    // Colours are reset after every row because each row ends with an SGR reset,
-                    // so the next row repeats its colours. The underline state is not reset.
+                    // Colours and underline are reset after every row because each row ends with
+                    // an SGR reset, so the next row repeats them.
                     currentBack = currentForeground = -1;
+                    currentUnderline = ConsoleUnderline.None;
                 }
                 writer.Flush();
             }
