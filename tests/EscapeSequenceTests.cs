@@ -284,6 +284,8 @@ public class EscapeSequenceTests
 			Assert.Equal("RSXYZWV", terminal.Row(0));
 			Assert.Equal(1, Cell(terminal, 0, 0).ForeColor);
 			Assert.Equal("SXYZWV", terminal.ReceivedData);
+			terminal.Receive(channel, "\u001b[11mA\u000eB\u001b[0;10mC\u000eD");
+			Assert.Equal("A\u000eBCD", terminal.ReceivedData);
 		}
 	}
 }

@@ -138,8 +138,8 @@ namespace Rebex.TerminalEmulation.Decoding
 
 		/// <summary>
 		/// Parses the count from a stored sequence such as "5A" (5) or "?12C" (12). A bare final
-		/// letter, an empty or non-numeric value, or 0 all give 1, the default repeat. For "A" the
-		/// length is 1, so the result is 1 directly.
+		/// letter, an empty, non-numeric or too large value, or 0 all give 1, the default repeat.
+		/// For "A" the length is 1, so the result is 1 directly.
 		/// </summary>
 		private int GetCsiParameter()
 		{
@@ -160,6 +160,11 @@ namespace Rebex.TerminalEmulation.Decoding
 				start = 1;
 				length--;
 			}
+			// A marker and final letter alone, such as "?A", leave nothing to parse.
+			if (length <= 0)
+			{
+				return 1;
+			}
 			try
 			{
 				int result = int.Parse(_lastCsiSequence.ToString(start, length), CultureInfo.InvariantCulture);
@@ -170,6 +175,10 @@ namespace Rebex.TerminalEmulation.Decoding
 				return 1;
 			}
 			catch (FormatException)
+			{
+				return 1;
+			}
+			catch (OverflowException)
 			{
 				return 1;
 			}
@@ -272,10 +281,9 @@ namespace Rebex.TerminalEmulation.Decoding
 						{
 							if (ch == 'm')
 							{
-								// SGR parameters are matched as whole fields: for "10;11m" the
-								// fields are "10" and "11m", so only the 10 is seen. A trailing 11
-								// or 12 is missed because the 'm' stays attached.
-								string[] array = _lastCsiSequence.ToString().Split(';');
+								// SGR parameters are matched as whole fields without the final
+								// 'm': for "10;11m" the fields are "10" and "11".
+								string[] array = _lastCsiSequence.ToString(0, _lastCsiSequence.Length - 1).Split(';');
 								for (int i = 0; i < array.Length; i++)
 								{
 									if (array[i] == "10")
@@ -324,9 +332,11 @@ namespace Rebex.TerminalEmulation.Decoding
 			// CAN and SUB abort any sequence in progress and are themselves dropped.
 			case '\u0018':
 			case '\u001a':
-				_state = DecoderState.Data;
+				Reset();
 				return true;
 			case '\u001b':
+				// A partial CSI sequence that ESC aborts is dropped too.
+				_lastCsiSequence.Length = 0;
 				// ESC inside OSC or DCS may be the start of the 7-bit string terminator, so it is
 				// not taken as a new escape yet.
 				if (_state == DecoderState.DCS || _state == DecoderState.OSC)
