@@ -190,9 +190,9 @@ namespace Rebex.TerminalEmulation
 			if (family == null)
 				throw new System.ArgumentNullException("family");
 
-			// A family counts as supported only if it has a regular style; bold and italic are not
-			// checked even though all four are created.
-			return family.IsStyleAvailable(FontStyle.Regular);
+			// A family counts as supported only if it has all four styles the font creates.
+			return family.IsStyleAvailable(FontStyle.Regular) && family.IsStyleAvailable(FontStyle.Bold)
+				&& family.IsStyleAvailable(FontStyle.Italic) && family.IsStyleAvailable(FontStyle.Bold | FontStyle.Italic);
 		}
 
 		/// <summary>

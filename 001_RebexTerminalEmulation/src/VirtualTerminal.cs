@@ -778,7 +778,14 @@ namespace Rebex.TerminalEmulation
 		/// <param name="breakLength">Length of the break.</param>
 		public void SendBreak(int breakLength)
 		{
-			// Unlike the other send methods, this has no disposed or bound check.
+			CheckDisposed();
+
+            if (_channel == null)
+            {
+                throw new TerminalException(
+                    TerminalExceptionStatus.OperationFailure,
+                    "Cannot send a break because the terminal is not bound to a channel.");
+            }
 			_channel.SendBreak(breakLength);
 		}
 
