@@ -144,7 +144,7 @@ namespace Rebex.TerminalEmulation
 					return n < 5 ? "\u001b[[" + (char)('A' + n) : null;
 				case FunctionKeysMode.LinuxAlternative:
 					// Linux console with the alternative F1..F5 of SS3 P..T.
-					return n < 5 ? "\u001bO" + (char)('P' + n) : null;
+					return n < 5 ? Pf(n) : null;
 				case FunctionKeysMode.XtermR6:
 					// X11R6 xterm: F1..F4 SS3 P..S, with Shift SS3 2 P..S.
 					return n < 4 ? (shift ? "\u001bO2" + (char)('P' + n) : Pf(n)) : null;
@@ -155,7 +155,7 @@ namespace Rebex.TerminalEmulation
 					return n >= 10 && n <= 12 ? "\u001b\b\n".Substring(n - 10, 1) : null;
 				case FunctionKeysMode.VT100Plus:
 					// VT100+: F1..F12 SS3 P..[.
-					return n < 12 ? "\u001bO" + (char)('P' + n) : null;
+					return n < 12 ? Pf(n) : null;
 				case FunctionKeysMode.Sco:
 				case FunctionKeysMode.ScoAlternative:
 					// SCO console: CSI M..X for F1..F12, then the Shift, Ctrl and Ctrl+Shift rows;
