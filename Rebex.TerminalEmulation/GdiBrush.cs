@@ -1,19 +1,19 @@
 using System;
 
-namespace cYRlxwZ {
+namespace Rebex.TerminalEmulation {
     /// <summary>
     /// A GDI brush; disposing it deletes the handle.
     /// </summary>
-    internal class bHDvsZ : IDisposable {
+    internal class GdiBrush : IDisposable {
         protected IntPtr _handle;
 
-        public IntPtr BXYNhq {
+        public IntPtr Handle {
             get { return _handle; }
         }
 
         public void Dispose() {
             if (_handle != IntPtr.Zero) {
-                bkdGQFZ.cKxGVz(_handle);
+                NativeMethods.DeleteObject(_handle);
                 _handle = IntPtr.Zero;
             }
         }
@@ -23,29 +23,29 @@ namespace cYRlxwZ {
     /// A monochrome pattern brush made from word-aligned rows of bits: 0 bits are drawn in the
     /// text color and 1 bits in the background color of the device context.
     /// </summary>
-    internal class baidpeZ : bHDvsZ {
-        public baidpeZ(int width, int height, byte[] bits) {
-            IntPtr bitmap = bkdGQFZ.CreateBitmap(width, height, 1, 1, bits);
-            _handle = bkdGQFZ.CreatePatternBrush(bitmap);
-            bkdGQFZ.cKxGVz(bitmap);
+    internal class GdiPatternBrush : GdiBrush {
+        public GdiPatternBrush(int width, int height, byte[] bits) {
+            IntPtr bitmap = NativeMethods.CreateBitmap(width, height, 1, 1, bits);
+            _handle = NativeMethods.CreatePatternBrush(bitmap);
+            NativeMethods.DeleteObject(bitmap);
         }
     }
 
     /// <summary>
     /// A solid brush of one color.
     /// </summary>
-    internal class BUPnemZ : bHDvsZ {
+    internal class GdiSolidBrush : GdiBrush {
         private readonly int _color;
 
-        public BUPnemZ(System.Drawing.Color color) {
+        public GdiSolidBrush(System.Drawing.Color color) {
             _color = color.R | (color.G << 8) | (color.B << 16);
-            _handle = bkdGQFZ.CreateSolidBrush(_color);
+            _handle = NativeMethods.CreateSolidBrush(_color);
         }
 
         /// <summary>
         /// The color as a COLORREF (0x00BBGGRR).
         /// </summary>
-        public int YVQSnZ {
+        public int ColorRef {
             get { return _color; }
         }
     }

@@ -1,20 +1,20 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace cYRlxwZ {
+namespace Rebex.TerminalEmulation {
     /// <summary>
     /// GDI calls used to draw the screen on a device context. Off Windows they are served by the
     /// gdi32 stand-in in stubs/gdi32, mapped by the library's dllmap.
     /// </summary>
-    internal static class bkdGQFZ {
+    internal static class NativeMethods {
         [StructLayout(LayoutKind.Sequential)]
-        public struct bbdNOc {
+        public struct RECT {
             public int Left;
             public int Top;
             public int Right;
             public int Bottom;
 
-            public bbdNOc(int x, int y, int width, int height) {
+            public RECT(int x, int y, int width, int height) {
                 Left = x;
                 Top = y;
                 Right = x + width;
@@ -29,37 +29,37 @@ namespace cYRlxwZ {
             }
         }
 
-        [DllImport("gdi32", EntryPoint = "SetTextColor")]
-        public static extern int BRVpBw(IntPtr hdc, int color);
+        [DllImport("gdi32")]
+        public static extern int SetTextColor(IntPtr hdc, int color);
 
-        [DllImport("gdi32", EntryPoint = "SetBkColor")]
-        public static extern int BReWSy(IntPtr hdc, int color);
+        [DllImport("gdi32")]
+        public static extern int SetBkColor(IntPtr hdc, int color);
 
-        [DllImport("user32", EntryPoint = "FillRect")]
-        public static extern int CnYEbN(IntPtr hdc, ref bbdNOc rect, IntPtr brush);
+        [DllImport("user32")]
+        public static extern int FillRect(IntPtr hdc, ref RECT rect, IntPtr brush);
 
-        [DllImport("gdi32", EntryPoint = "SelectObject")]
-        public static extern IntPtr blzwUK(IntPtr hdc, IntPtr obj);
+        [DllImport("gdi32")]
+        public static extern IntPtr SelectObject(IntPtr hdc, IntPtr obj);
 
         [DllImport("gdi32", EntryPoint = "ExtTextOutW", CharSet = CharSet.Unicode)]
-        public static extern bool bOEphdZ(IntPtr hdc, int x, int y, int options, ref bbdNOc rect, ref char text, int count, IntPtr dx);
+        public static extern bool ExtTextOut(IntPtr hdc, int x, int y, int options, ref RECT rect, ref char text, int count, IntPtr dx);
 
-        [DllImport("gdi32", EntryPoint = "SetBkMode")]
-        public static extern int BkxQfb(IntPtr hdc, int mode);
+        [DllImport("gdi32")]
+        public static extern int SetBkMode(IntPtr hdc, int mode);
 
-        [DllImport("gdi32", EntryPoint = "DeleteObject")]
-        public static extern bool cKxGVz(IntPtr obj);
+        [DllImport("gdi32")]
+        public static extern bool DeleteObject(IntPtr obj);
 
-        [DllImport("gdi32", EntryPoint = "SetTextAlign")]
-        public static extern int CHDqSt(IntPtr hdc, int align);
+        [DllImport("gdi32")]
+        public static extern int SetTextAlign(IntPtr hdc, int align);
 
-        [DllImport("gdi32", EntryPoint = "CreateSolidBrush")]
+        [DllImport("gdi32")]
         internal static extern IntPtr CreateSolidBrush(int color);
 
-        [DllImport("gdi32", EntryPoint = "CreateBitmap")]
+        [DllImport("gdi32")]
         internal static extern IntPtr CreateBitmap(int width, int height, int planes, int bitsPerPixel, byte[] bits);
 
-        [DllImport("gdi32", EntryPoint = "CreatePatternBrush")]
+        [DllImport("gdi32")]
         internal static extern IntPtr CreatePatternBrush(IntPtr bitmap);
     }
 }

@@ -1,11 +1,10 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
-using Rebex.TerminalEmulation;
 using Rebex.TerminalEmulation.Core;
 using Rebex.TerminalEmulation.Utilities;
 
-namespace cYRlxwZ {
+namespace Rebex.TerminalEmulation {
     internal class TerminalConsoleBase : IDisposable {
         private AutoWrapLevel _buffering;
         private int _scrolled;
@@ -17,7 +16,7 @@ namespace cYRlxwZ {
 
         private void DisposeBrushes() {
             for (int i = 0; i < _brushes.Length; i++) {
-                BUPnemZ brush = _brushes[i];
+                GdiSolidBrush brush = _brushes[i];
                 if (brush != null) {
                     brush.Dispose();
                     _brushes[i] = null;
@@ -57,7 +56,7 @@ namespace cYRlxwZ {
         private TextBlinkMode _blink;
         private bool _italic;
         private TerminalPalette _palette;
-        private BUPnemZ[] _brushes = new BUPnemZ[16];
+        private GdiSolidBrush[] _brushes = new GdiSolidBrush[16];
         private System.Drawing.Rectangle[] _rectangles = new System.Drawing.Rectangle[4];
 
         public TerminalConsoleBase(int width, int height) {
@@ -203,7 +202,7 @@ namespace cYRlxwZ {
                 DisposeBrushes();
                 // Slot 0 is always filled, because drawing uses _brushes[0] as its default brush
                 // before any lookup.
-                _brushes[0] = new BUPnemZ(_palette.GetColor(0));
+                _brushes[0] = new GdiSolidBrush(_palette.GetColor(0));
             }
         }
 
@@ -1377,7 +1376,7 @@ namespace cYRlxwZ {
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
         public void DaDvz(System.Drawing.Graphics graphics, TerminalFont font, int x1, int y1, int width, int height) {
             lock (_sync) {
-                BUPnemZ defaultBrush = _brushes[0];
+                GdiSolidBrush defaultBrush = _brushes[0];
                 if (_options.ColorScheme != ColorScheme.Color) {
                     int foreground = 0;
                     int background = 0;
@@ -1385,21 +1384,21 @@ namespace cYRlxwZ {
                     _options.BjNQYR(_palette, false, ConsoleUnderline.None, false, false, ref foreground, ref background, out style);
                     if (background < 16) {
                         if (_brushes[background] == null) {
-                            _brushes[background] = new BUPnemZ(_palette.GetColor(background));
+                            _brushes[background] = new GdiSolidBrush(_palette.GetColor(background));
                         }
                         defaultBrush = _brushes[background];
                     }
                 }
                 int currentBackground = 0;
-                BUPnemZ backBrush = _brushes[0];
+                GdiSolidBrush backBrush = _brushes[0];
                 int currentForeground = 0;
-                BUPnemZ forBrush = _brushes[0];
+                GdiSolidBrush forBrush = _brushes[0];
                 // Drawing goes through a device context held until the finally block, which
                 // releases it and disposes any brush created for a colour index of 16 or more.
                 IntPtr hdc = graphics.GetHdc();
                 try {
-                    bkdGQFZ.CHDqSt(hdc, 6);
-                    bkdGQFZ.BkxQfb(hdc, 2);
+                    NativeMethods.SetTextAlign(hdc, 6);
+                    NativeMethods.SetBkMode(hdc, 2);
                     font.ResetState();
                     int charW = font.Width;
                     int charH = font.Height;
@@ -1500,10 +1499,10 @@ namespace cYRlxwZ {
                                         backBrush.Dispose();
                                     }
                                     if (background >= 16) {
-                                        backBrush = new BUPnemZ(_palette.GetColor(background));
+                                        backBrush = new GdiSolidBrush(_palette.GetColor(background));
                                     } else {
                                         if (_brushes[background] == null) {
-                                            _brushes[background] = new BUPnemZ(_palette.GetColor(background));
+                                            _brushes[background] = new GdiSolidBrush(_palette.GetColor(background));
                                         }
                                         backBrush = _brushes[background];
                                     }
@@ -1545,10 +1544,10 @@ namespace cYRlxwZ {
                                             forBrush.Dispose();
                                         }
                                         if (foreground >= 16) {
-                                            forBrush = new BUPnemZ(_palette.GetColor(foreground));
+                                            forBrush = new GdiSolidBrush(_palette.GetColor(foreground));
                                         } else {
                                             if (_brushes[foreground] == null) {
-                                                _brushes[foreground] = new BUPnemZ(_palette.GetColor(foreground));
+                                                _brushes[foreground] = new GdiSolidBrush(_palette.GetColor(foreground));
                                             }
                                             forBrush = _brushes[foreground];
                                         }

@@ -13,7 +13,7 @@ namespace Rebex.TerminalEmulation
 		private bool _undisposable;
 		private System.Drawing.Font[] _font;
 		private IntPtr[] _hfont;
-		private cYRlxwZ.bHDvsZ[] _chars;
+		private GdiBrush[] _chars;
 		private System.Text.Encoding _encoding;
 		private char[] _charBuffer;
 		private byte[] _byteBuffer;
@@ -59,9 +59,9 @@ namespace Rebex.TerminalEmulation
 		//---
 		// Brushes
 		//---
-		private static cYRlxwZ.bHDvsZ[] _brush;
+		private static GdiBrush[] _brush;
 
-		private static cYRlxwZ.bHDvsZ CreatePatternBrush(byte evenRows, byte oddRows)
+		private static GdiBrush CreatePatternBrush(byte evenRows, byte oddRows)
 		{
 			byte[] bits = new byte[8 * 2];
 			for (int row = 0; row < 8; row++) {
@@ -70,7 +70,7 @@ namespace Rebex.TerminalEmulation
 				else
 					bits[row * 2] = oddRows;
 			}
-			return new cYRlxwZ.baidpeZ(8, 8, bits);
+			return new GdiPatternBrush(8, 8, bits);
 		}
 
 		/// <summary>
@@ -112,7 +112,7 @@ namespace Rebex.TerminalEmulation
 				(font.Length / 256)
 			);
 
-			_chars = new cYRlxwZ.bHDvsZ[256];
+			_chars = new GdiBrush[256];
 
 			// Sized for the largest glyph, 16 rows of two bytes each; 8-row fonts use the first 16
 			// bytes, and the buffer is reused for every character.
@@ -135,7 +135,7 @@ namespace Rebex.TerminalEmulation
 							glyph[row * 2 + 1] = 0xFF;
 					}
 				}
-				_chars[ch] = new cYRlxwZ.baidpeZ(_size.Width, _size.Height, glyph);
+				_chars[ch] = new GdiPatternBrush(_size.Width, _size.Height, glyph);
 			}
 
 			// Characters outside printable ASCII are mapped to a glyph index through code page 437
@@ -258,7 +258,7 @@ namespace Rebex.TerminalEmulation
 			// The shade brushes are static and built once, on the first vector font;
 			// raster-font-only use never creates them.
 			if (_brush == null) {
-				_brush = new cYRlxwZ.bHDvsZ[3];
+				_brush = new GdiBrush[3];
 				// Each brush repeats one byte on even rows and another on odd rows, giving light,
 				// medium and dark shade patterns.
 				_brush[0] = CreatePatternBrush(0xEE, 0xBB);
@@ -322,24 +322,24 @@ namespace Rebex.TerminalEmulation
 		private void SetColors(IntPtr hdc, int foreColor, int backColor)
 		{
 			if (_fore != foreColor) {
-				cYRlxwZ.bkdGQFZ.BRVpBw(hdc, foreColor);
+				NativeMethods.SetTextColor(hdc, foreColor);
 				_fore = foreColor;
 			}
 			if (_back != backColor) {
-				cYRlxwZ.bkdGQFZ.BReWSy(hdc, backColor);
+				NativeMethods.SetBkColor(hdc, backColor);
 				_back = backColor;
 			}
 		}
 
-		internal void FillCells(IntPtr hdc, int left, int top, int count, cYRlxwZ.BUPnemZ brush)
+		internal void FillCells(IntPtr hdc, int left, int top, int count, GdiSolidBrush brush)
 		{
-			cYRlxwZ.bkdGQFZ.bbdNOc rect = new cYRlxwZ.bkdGQFZ.bbdNOc(left, top, _size.Width * count, _size.Height);
-			cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, brush.BXYNhq);
+			NativeMethods.RECT rect = new NativeMethods.RECT(left, top, _size.Width * count, _size.Height);
+			NativeMethods.FillRect(hdc, ref rect, brush.Handle);
 		}
 
-		internal void DrawChar(IntPtr hdc, System.Char ch, int x, int y, System.Drawing.FontStyle style, cYRlxwZ.BUPnemZ fore, cYRlxwZ.BUPnemZ back)
+		internal void DrawChar(IntPtr hdc, System.Char ch, int x, int y, System.Drawing.FontStyle style, GdiSolidBrush fore, GdiSolidBrush back)
 		{
-			cYRlxwZ.bkdGQFZ.bbdNOc rect = new cYRlxwZ.bkdGQFZ.bbdNOc(x, y, _size.Width, _size.Height);
+			NativeMethods.RECT rect = new NativeMethods.RECT(x, y, _size.Width, _size.Height);
 
 			// Raster fonts draw every glyph from the bitmap table, except a plain space and the
 			// full block, which the vector cases fill directly.
@@ -356,14 +356,14 @@ namespace Rebex.TerminalEmulation
 					code = _byteBuffer[0];
 				}
 
-				SetColors(hdc, fore.YVQSnZ, back.YVQSnZ);
-				cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, _chars[code].BXYNhq);
+				SetColors(hdc, fore.ColorRef, back.ColorRef);
+				NativeMethods.FillRect(hdc, ref rect, _chars[code].Handle);
 
 				if ((style & System.Drawing.FontStyle.Underline) != 0) {
 					// The underline is one pixel high at 14/16 of the cell height: row 14 of a
 					// 16-row cell, row 7 of an 8-row cell.
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(x, y + _size.Height * 14 / 16, _size.Width, 1);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					rect = new NativeMethods.RECT(x, y + _size.Height * 14 / 16, _size.Width, 1);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 				}
 				return;
 			}
@@ -372,7 +372,7 @@ namespace Rebex.TerminalEmulation
 
 				// space
 				case ' ':
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
 					// A space with underline or strikeout falls through to the text path so the
 					// decoration is drawn.
 					if ((style & (System.Drawing.FontStyle.Underline | System.Drawing.FontStyle.Strikeout)) == 0)
@@ -381,18 +381,18 @@ namespace Rebex.TerminalEmulation
 
 				// upper half block
 				case (char) 0x2580:
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, 0,
 						_size.Width, _size.Height / 2
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
+					rect = new NativeMethods.RECT(
 						0, _size.Height / 2,
 						_size.Width, _size.Height - _size.Height / 2
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
 					return;
 
 				// lower 1-7/8 blocks
@@ -408,24 +408,24 @@ namespace Rebex.TerminalEmulation
 					int top = 0x2588 - ch;
 					top = top * _size.Height / 8;
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, 0,
 						_size.Width, top
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, top,
 						_size.Width, _size.Height - top
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 					return;
 
 				// full block
 				case (char) 0x2588:
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 					return;
 
 				// left 7-1/8 blocks
@@ -441,46 +441,46 @@ namespace Rebex.TerminalEmulation
 					int width = 0x2590 - ch;
 					width = width * _size.Width / 8;
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, 0,
 						width, _size.Height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						width, 0,
 						_size.Width - width, _size.Height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
 					return;
 
 				// right half block
 				case (char) 0x2590:
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, 0,
 						_size.Width / 2, _size.Height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						_size.Width / 2, 0,
 						_size.Width - _size.Width / 2, _size.Height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 					return;
 
 				// light, medium and dark shade patterns
 				case (char) 0x2591:
 				case (char) 0x2592:
 				case (char) 0x2593:
-					SetColors(hdc, fore.YVQSnZ, back.YVQSnZ);
+					SetColors(hdc, fore.ColorRef, back.ColorRef);
 					// The pattern brush takes its two colours from the context, so SetColors must
 					// run first.
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, _brush[ch - 0x2591].BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, _brush[ch - 0x2591].Handle);
 					return;
 
 				// upper 1/8 block
@@ -488,19 +488,19 @@ namespace Rebex.TerminalEmulation
 					int height = 1;
 					height = height * _size.Height / 8;
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, 0,
 						_size.Width, height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, height,
 						_size.Width, _size.Height - height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
 					return;
 
 				// right 1/8 block
@@ -508,19 +508,19 @@ namespace Rebex.TerminalEmulation
 					int left = 8 - 1;
 					left = left * _size.Width / 8;
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						0, 0,
 						left, _size.Height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
 
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					rect = new NativeMethods.RECT(
 						left, 0,
 						_size.Width - left, _size.Height
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 					return;
 
 				// quadrant pattern
@@ -546,46 +546,46 @@ namespace Rebex.TerminalEmulation
 					for (int bit = 1; bit <= 8; bit <<= 1) {
 						IntPtr pattern;
 						if ((quadrants & bit) != 0)
-							pattern = fore.BXYNhq;
+							pattern = fore.Handle;
 						else
-							pattern = back.BXYNhq;
+							pattern = back.Handle;
 
 						switch (bit) {
 							// upper left
 							case 1:
-								rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+								rect = new NativeMethods.RECT(
 									0, 0,
 									w, h
 								);
 								rect.Offset(x, y);
-								cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, pattern);
+								NativeMethods.FillRect(hdc, ref rect, pattern);
 								break;
 							// upper right
 							case 2:
-								rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+								rect = new NativeMethods.RECT(
 									w, 0,
 									_size.Width - w, h
 								);
 								rect.Offset(x, y);
-								cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, pattern);
+								NativeMethods.FillRect(hdc, ref rect, pattern);
 								break;
 							// lower left
 							case 4:
-								rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+								rect = new NativeMethods.RECT(
 									0, h,
 									w, _size.Height - h
 								);
 								rect.Offset(x, y);
-								cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, pattern);
+								NativeMethods.FillRect(hdc, ref rect, pattern);
 								break;
 							// lower right
 							case 8:
-								rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+								rect = new NativeMethods.RECT(
 									w, h,
 									_size.Width - w, _size.Height - h
 								);
 								rect.Offset(x, y);
-								cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, pattern);
+								NativeMethods.FillRect(hdc, ref rect, pattern);
 								break;
 						}
 					}
@@ -593,13 +593,13 @@ namespace Rebex.TerminalEmulation
 
 				// black square
 				case (char) 0x25A0:
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, back.BXYNhq);
-					rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+					NativeMethods.FillRect(hdc, ref rect, back.Handle);
+					rect = new NativeMethods.RECT(
 						_size.Width / 4, _size.Height / 4,
 						_size.Width / 2, _size.Height / 2
 					);
 					rect.Offset(x, y);
-					cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, fore.BXYNhq);
+					NativeMethods.FillRect(hdc, ref rect, fore.Handle);
 					return;
 
 				// lines
@@ -743,15 +743,15 @@ namespace Rebex.TerminalEmulation
 						for (int row = 0; row < 3; row++) {
 							IntPtr pattern;
 							if ((_segments[index] & segments) != 0)
-								pattern = fore.BXYNhq;
+								pattern = fore.Handle;
 							else
-								pattern = back.BXYNhq;
-							rect = new cYRlxwZ.bkdGQFZ.bbdNOc(
+								pattern = back.Handle;
+							rect = new NativeMethods.RECT(
 								_lineX[column], _lineY[row],
 								_lineX[column + 1] - _lineX[column], _lineY[row + 1] - _lineY[row]
 							);
 							rect.Offset(x, y);
-							cYRlxwZ.bkdGQFZ.CnYEbN(hdc, ref rect, pattern);
+							NativeMethods.FillRect(hdc, ref rect, pattern);
 							index++;
 						}
 					}
@@ -766,7 +766,7 @@ namespace Rebex.TerminalEmulation
 						goto case (char) 0x2500;
 					}
 
-					SetColors(hdc, fore.YVQSnZ, back.YVQSnZ);
+					SetColors(hdc, fore.ColorRef, back.ColorRef);
 					// Text is drawn at the cell centre, so the x passed to the text call is the
 					// middle of the cell.
 					x += _size.Width / 2;
@@ -778,9 +778,9 @@ namespace Rebex.TerminalEmulation
 					if (ch != ' ') {
 						if (_lastFont != styleBits) {
 							_lastFont = styleBits;
-							cYRlxwZ.bkdGQFZ.blzwUK(hdc, _hfont[fontIndex]);
+							NativeMethods.SelectObject(hdc, _hfont[fontIndex]);
 						}
-						cYRlxwZ.bkdGQFZ.bOEphdZ(hdc, x, y, 6, ref rect, ref ch, 1, IntPtr.Zero);
+						NativeMethods.ExtTextOut(hdc, x, y, 6, ref rect, ref ch, 1, IntPtr.Zero);
 					}
 
 					// Style bit 4 is underline: two underscores are drawn with the regular font,
@@ -790,17 +790,17 @@ namespace Rebex.TerminalEmulation
 						// style with this value.
 						_lastFont = styleBits;
 						if (_lastFont != 0)
-							cYRlxwZ.bkdGQFZ.blzwUK(hdc, _hfont[0]);
-						cYRlxwZ.bkdGQFZ.BkxQfb(hdc, 1);
+							NativeMethods.SelectObject(hdc, _hfont[0]);
+						NativeMethods.SetBkMode(hdc, 1);
 						ch = '_';
 						int offset = _size.Width / 5;
 						x -= offset;
-						cYRlxwZ.bkdGQFZ.bOEphdZ(hdc, x, y, 4, ref rect, ref ch, 1, IntPtr.Zero);
+						NativeMethods.ExtTextOut(hdc, x, y, 4, ref rect, ref ch, 1, IntPtr.Zero);
 						x += offset * 2;
-						cYRlxwZ.bkdGQFZ.bOEphdZ(hdc, x, y, 4, ref rect, ref ch, 1, IntPtr.Zero);
-						cYRlxwZ.bkdGQFZ.BkxQfb(hdc, 2);
+						NativeMethods.ExtTextOut(hdc, x, y, 4, ref rect, ref ch, 1, IntPtr.Zero);
+						NativeMethods.SetBkMode(hdc, 2);
 						if (_lastFont != 0)
-							cYRlxwZ.bkdGQFZ.blzwUK(hdc, _hfont[fontIndex]);
+							NativeMethods.SelectObject(hdc, _hfont[fontIndex]);
 					}
 					return;
 			}
@@ -819,7 +819,7 @@ namespace Rebex.TerminalEmulation
 					_font[index] = null;
 				}
 				if (_hfont != null && _hfont[index] != IntPtr.Zero) {
-					cYRlxwZ.bkdGQFZ.cKxGVz(_hfont[index]);
+					NativeMethods.DeleteObject(_hfont[index]);
 					_hfont[index] = IntPtr.Zero;
 				}
 			}

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Text;
-using cYRlxwZ;
 using Rebex.TerminalEmulation.Channels;
 using Rebex.TerminalEmulation.Core;
 using Rebex.TerminalEmulation.Decoding;

@@ -1,5 +1,4 @@
 using System;
-using cYRlxwZ;
 using Rebex.TerminalEmulation.Utilities;
 
 namespace Rebex.TerminalEmulation

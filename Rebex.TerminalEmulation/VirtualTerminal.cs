@@ -7,7 +7,6 @@ using System.IO;
 using System.Security.Permissions;
 using System.Diagnostics;
 using System.Threading;
-using cYRlxwZ;
 
 
 namespace Rebex.TerminalEmulation
