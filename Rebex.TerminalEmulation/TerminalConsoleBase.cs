@@ -99,15 +99,15 @@ namespace Rebex.TerminalEmulation {
             OnRemoteCommand(new ActionRequestEventArgs(RequestedAction.ResizeScreen, null, width, height));
         }
 
-        public void CCHMQMZ(RequestedAction e) {
+        public void RequestAction(RequestedAction e) {
             OnRemoteCommand(e);
         }
 
-        public void CCHMQMZ(ActionRequestEventArgs e) {
+        public void RequestAction(ActionRequestEventArgs e) {
             OnRemoteCommand(e);
         }
 
-        public void bQTEOi(int width, int height) {
+        public void RequestResize(int width, int height) {
             AutoWrapLevel buffering;
             lock (_sync) {
                 // Resizing is requested from the remote side. The current lock is released around
@@ -115,7 +115,7 @@ namespace Rebex.TerminalEmulation {
                 // without the buffer held locked.
                 if ((int)_buffering < 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is not locked.");
                 buffering = _buffering;
-                biAeXvZ();
+                UnlockBuffer();
             }
             try {
                 // Requested sizes are clamped to 8..1024 columns and 6..1024 rows. For example, a
@@ -124,7 +124,7 @@ namespace Rebex.TerminalEmulation {
                 height = Math.Min(Math.Max(height, 6), 1024);
                 OnRemoteResize(width, height);
             } finally {
-                bNVhrT(buffering);
+                LockBuffer(buffering);
             }
         }
 
@@ -170,8 +170,8 @@ namespace Rebex.TerminalEmulation {
                     Array.Copy(_empty, 0, newBack, index, width);
                     index += width;
                     // In the alternate buffer, history also holds the normal screen's rows, and
-                    // NgllG removes exactly _height of them when switching back. Each added screen
-                    // row therefore gets an empty history row to keep that count balanced.
+                    // SetBufferMode removes exactly _height of them when switching back. Each added
+                    // screen row therefore gets an empty history row to keep that count balanced.
                     if (_activeBuffer == ScreenBufferMode.Alternate) {
                         _history.Insert(0, new TerminalCell[0]);
                     }
@@ -206,12 +206,12 @@ namespace Rebex.TerminalEmulation {
             }
         }
 
-        public int crWEavZ {
+        public int ForeColor {
             get { return _foreIndex; }
             set { _foreIndex = value; }
         }
 
-        public int ChsVEL {
+        public int BackColor {
             get { return _backIndex; }
             set { _backIndex = value; }
         }
@@ -220,7 +220,7 @@ namespace Rebex.TerminalEmulation {
         /// This returns the effective background colour. Under a non-native scheme, the options may
         /// remap the colour indices according to the current attributes.
         /// </summary>
-        internal Color cxvPAA {
+        internal Color BackgroundColor {
             get {
                 if (_options == null || _options.ColorScheme == ColorScheme.Color)
                     return _palette.GetColor(_backIndex);
@@ -228,33 +228,33 @@ namespace Rebex.TerminalEmulation {
                 FontStyle style;
                 int foreground = _foreIndex;
                 int background = _backIndex;
-                _options.BjNQYR(_palette, _italic, _underline, _intensity == TextIntensity.Bold, _blink != TextBlinkMode.None, ref foreground, ref background, out style);
+                _options.ApplyColorScheme(_palette, _italic, _underline, _intensity == TextIntensity.Bold, _blink != TextBlinkMode.None, ref foreground, ref background, out style);
 
                 return _palette.GetColor(background);
             }
         }
 
-        public ConsoleUnderline cxVSkt {
+        public ConsoleUnderline Underline {
             get { return _underline; }
             set { _underline = value; }
         }
 
-        public TextIntensity BEvWUUZ {
+        public TextIntensity Intensity {
             get { return _intensity; }
             set { _intensity = value; }
         }
 
-        public TextBlinkMode bnGJBwZ {
+        public TextBlinkMode Blinking {
             get { return _blink; }
             set { _blink = value; }
         }
 
-        public bool cQKssf {
+        public bool Italic {
             get { return _italic; }
             set { _italic = value; }
         }
 
-        public int CqJPZM {
+        public int ScrollRegionTop {
             get { return _areaTop; }
         }
 
@@ -262,11 +262,11 @@ namespace Rebex.TerminalEmulation {
         /// _areaBottom is stored exclusive, so this returns the inclusive last row of the scroll
         /// area.
         /// </summary>
-        public int bPYaKY {
+        public int ScrollRegionBottom {
             get { return _areaBottom - 1; }
         }
 
-        public void lOKzt(int top, int bottom) {
+        public void SetScrollRegion(int top, int bottom) {
             lock (_sync) {
                 // A bottom of -1 means up to the last screen row. A negative top means row 0.
                 // Otherwise bottom must be greater than top and inside the screen, and is stored
@@ -288,11 +288,11 @@ namespace Rebex.TerminalEmulation {
             }
         }
 
-        public int CapZRRZ {
+        public int ScrollPosition {
             get { return _position; }
         }
 
-        public int TXSAf {
+        public int HistoryLength {
             get {
                 lock (_sync) {
                     // History can briefly hold more than _historyMax entries (the alternate buffer
@@ -307,7 +307,7 @@ namespace Rebex.TerminalEmulation {
             set {
                 // The view is scrolled back to the live screen first, so _position cannot point
                 // past a history that is about to be trimmed.
-                cFHaqSZ(0);
+                SetScrollPosition(0);
                 int max;
                 lock (_sync) {
                     if ((int)_buffering >= 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is locked.");
@@ -349,7 +349,7 @@ namespace Rebex.TerminalEmulation {
                 } else {
                     ex = end.X + 1;
                 }
-                AAjYIz(sx, y + _position, ex - sx, 1);
+                Invalidate(sx, y + _position, ex - sx, 1);
             }
         }
 
@@ -420,12 +420,12 @@ namespace Rebex.TerminalEmulation {
                 // lock is ended, the area repainted, and the lock begun again in the same mode.
                 AutoWrapLevel buffering = _buffering;
                 if ((int)buffering >= 0) {
-                    biAeXvZ();
+                    UnlockBuffer();
                 }
                 _selection = (TextSelectionMode)(-1);
                 InvalidateSelection(_selectionStart, _selectionEnd);
                 if ((int)buffering >= 0) {
-                    bNVhrT(buffering);
+                    LockBuffer(buffering);
                 }
             }
         }
@@ -435,7 +435,7 @@ namespace Rebex.TerminalEmulation {
         /// or the selection is empty. History rows (negative Y) are read as stored. Screen rows
         /// drop trailing spaces.
         /// </summary>
-        public string bYrwAwZ() {
+        public string GetSelectedText() {
             lock (_sync) {
                 if ((int)_selection < 0) return null;
                 System.Text.StringBuilder result = new System.Text.StringBuilder();
@@ -500,19 +500,19 @@ namespace Rebex.TerminalEmulation {
         /// outside the screen or history, or past the end of a trimmed history row, clears the
         /// selection.
         /// </summary>
-        public void BztwJsZ(Point location, bool block) {
+        public void SelectWord(Point location, bool block) {
             lock (_sync) {
                 TerminalCell[] cells;
                 int row;
                 if ((location.Y < -_history.Count) || (location.Y >= _height) || (location.X < 0) || (location.X >= _width)) {
-                    BztwJsZ(Point.Empty, Point.Empty, block); return;
+                    Select(Point.Empty, Point.Empty, block); return;
                 }
                 if (location.Y < 0) {
                     // History rows are separate arrays, so the row offset is 0 and the word scan
                     // stops at the row's stored length.
                     cells = (TerminalCell[])_history[-location.Y - 1]; row = 0;
                     if (location.X >= cells.Length) {
-                        BztwJsZ(Point.Empty, Point.Empty, block); return;
+                        Select(Point.Empty, Point.Empty, block); return;
                     }
                 } else {
                     cells = _cells; row = location.Y * _width;
@@ -529,7 +529,7 @@ namespace Rebex.TerminalEmulation {
                         break;
                     wordEnd.X = x;
                 }
-                BztwJsZ(wordStart, wordEnd, block);
+                Select(wordStart, wordEnd, block);
             }
         }
 
@@ -537,7 +537,7 @@ namespace Rebex.TerminalEmulation {
         /// Only the cells whose selected state changes are invalidated, instead of both whole
         /// ranges. A start at or after the stop clears the selection.
         /// </summary>
-        public void BztwJsZ(Point startCell, Point stopCell, bool block) {
+        public void Select(Point startCell, Point stopCell, bool block) {
             lock (_sync) {
                 if ((int)_buffering >= 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is locked.");
                 if ((startCell == _selectionStart) && (stopCell == _selectionEnd))
@@ -584,7 +584,7 @@ namespace Rebex.TerminalEmulation {
                 _selection = selection;
                 _selectionStart = startCell;
                 _selectionEnd = stopCell;
-                cNTTMY();
+                Update();
             }
         }
 
@@ -594,7 +594,7 @@ namespace Rebex.TerminalEmulation {
         /// and repaints only the exposed strip. For example, with height 24 and a shift of +5, rows
         /// 5..23 move up and rows 19..23 are invalidated.
         /// </summary>
-        public void cFHaqSZ(int position) {
+        public void SetScrollPosition(int position) {
             int oldPosition;
             lock (_sync) {
                 if ((int)_buffering >= 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is locked.");
@@ -603,23 +603,23 @@ namespace Rebex.TerminalEmulation {
                     return;
                 oldPosition = _position - position;
                 _position = position;
-                bQTvceZ();
+                OnScrollChanged();
                 if (Math.Abs(oldPosition) >= _height) {
-                    AAjYIz(0, 0, _width, _height);
+                    Invalidate(0, 0, _width, _height);
                 } else if (oldPosition > 0) {
                     // In this branch oldPosition is positive, so the view moved toward the live
                     // screen and content slides up.
-                    AdlkelZ(0, oldPosition, _width, _height - oldPosition, 0, 0);
-                    AAjYIz(0, _height - oldPosition, _width, oldPosition);
+                    MovePixels(0, oldPosition, _width, _height - oldPosition, 0, 0);
+                    Invalidate(0, _height - oldPosition, _width, oldPosition);
                 } else {
-                    AdlkelZ(0, 0, _width, _height + oldPosition, 0, -oldPosition);
-                    AAjYIz(0, 0, _width, -oldPosition);
+                    MovePixels(0, 0, _width, _height + oldPosition, 0, -oldPosition);
+                    Invalidate(0, 0, _width, -oldPosition);
                 }
-                cNTTMY();
+                Update();
             }
         }
 
-        public void bNVhrT(AutoWrapLevel buffering) {
+        public void LockBuffer(AutoWrapLevel buffering) {
             if (buffering == AutoWrapLevel.Auto)
                 buffering = AutoWrapLevel.Normal;
             int y, x;
@@ -661,23 +661,23 @@ namespace Rebex.TerminalEmulation {
             }
         }
 
-        public void biAeXvZ() {
+        public void UnlockBuffer() {
             lock (_sync) {
-                // This is the end of a lock begun by bNVhrT. _buffering is reset first so that
+                // This is the end of a lock begun by LockBuffer. _buffering is reset first so that
                 // anything called from here, such as the redraw hooks, sees the buffer as
                 // unlocked.
                 if ((int)_buffering < 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is not locked.");
                 AutoWrapLevel buffering = _buffering;
                 _buffering = (AutoWrapLevel)(-1);
                 if (_historyCountOriginal != _history.Count) {
-                    bQTvceZ();
+                    OnScrollChanged();
                 }
                 // Modes 0 and 1 keep no snapshot, so only the two cursor cells (the current one
                 // and the one at lock time) are repainted. Mode 0 repaints nothing here.
                 if ((int)buffering <= 1) {
                     if ((int)buffering > 0) {
                         if (_cursorVisible && (_cursor.X < _width)) {
-                            AAjYIz(_cursor.X, _cursor.Y + _position, 1, 1);
+                            Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
                         }
                         if (_cursorVisibleOriginal) {
                             // Rows scrolled out while locked move the cursor position recorded at
@@ -686,11 +686,11 @@ namespace Rebex.TerminalEmulation {
                             _cursorOriginal.Y -= _scrolled;
                             if ((_cursor != _cursorOriginal) || !_cursorVisible) {
                                 if (_cursorOriginal.X < _width) {
-                                    AAjYIz(_cursorOriginal.X, _cursorOriginal.Y + _position, 1, 1);
+                                    Invalidate(_cursorOriginal.X, _cursorOriginal.Y + _position, 1, 1);
                                 }
                             }
                         }
-                        cNTTMY();
+                        Update();
                     }
                     return;
                 }
@@ -708,7 +708,7 @@ namespace Rebex.TerminalEmulation {
                         int length1 = (_width * _height) - scrolledStart;
                         int length2 = _height - _scrolled;
                         Array.Copy(_original, scrolledStart, _original, 0, length1);
-                        AdlkelZ(0, _scrolled, _width, length2, 0, 0);
+                        MovePixels(0, _scrolled, _width, length2, 0, 0);
                     }
                     // Selection bounds are taken as linear cell indices before and after
                     // scrolling. A cell whose selected state changed must be redrawn even when its
@@ -765,43 +765,43 @@ namespace Rebex.TerminalEmulation {
                         // contiguous changed span of a row instead of each cell.
                         if (cellIsSame != isSame) {
                             if (!isSame) {
-                                AAjYIz(lastIsSame, y, x - lastIsSame, 1);
+                                Invalidate(lastIsSame, y, x - lastIsSame, 1);
                             }
                             isSame = cellIsSame;
                             lastIsSame = x;
                         }
                     }
                 }
-                cNTTMY();
+                Update();
             }
         }
 
-        internal virtual void bQTvceZ() {
+        internal virtual void OnScrollChanged() {
         }
 
-        internal virtual void cNTTMY() {
+        internal virtual void Update() {
         }
 
-        internal virtual void AAjYIz(int x, int y, int width, int height) {
+        internal virtual void Invalidate(int x, int y, int width, int height) {
         }
 
-        internal virtual void BjeZCe(int x, int y, int width, int height) {
+        internal virtual void ErasePixels(int x, int y, int width, int height) {
         }
 
-        internal virtual void AdlkelZ(int dx, int dy, int width, int height, int sx, int sy) {
+        internal virtual void MovePixels(int srcX, int srcY, int width, int height, int dstX, int dstY) {
         }
 
         /// <summary>
         /// The rectangle is copied through a temporary array, so overlapping source and destination
         /// areas do not corrupt each other.
         /// </summary>
-        private void MoveCells(int dx, int dy, int width, int height, int sx, int sy) {
+        private void MoveCells(int srcX, int srcY, int width, int height, int dstX, int dstY) {
             TerminalCell[] temp = new TerminalCell[width * height];
             for (int y = 0; y < height; y++) {
-                Array.Copy(_cells, (y + dy) * _width + dx, temp, y * width, width);
+                Array.Copy(_cells, (y + srcY) * _width + srcX, temp, y * width, width);
             }
             for (int y = 0; y < height; y++) {
-                Array.Copy(temp, y * width, _cells, (y + sy) * _width + sx, width);
+                Array.Copy(temp, y * width, _cells, (y + dstY) * _width + dstX, width);
             }
         }
 
@@ -846,17 +846,17 @@ namespace Rebex.TerminalEmulation {
         /// <summary>
         /// This is the erase-area operation. Out-of-range areas do nothing. In modes 0 and 1 the
         /// area is repainted at once. In mode 1 the recorded cursor is marked hidden when it falls
-        /// inside the erased area, so biAeXvZ does not restore it.
+        /// inside the erased area, so UnlockBuffer does not restore it.
         /// </summary>
-        public void AydqFdZ(int x, int y, int width, int height) {
+        public void EraseArea(int x, int y, int width, int height) {
             if (!IsValidArea(x, y, width, height))
                 return;
             lock (_sync) {
                 ClearSelection();
                 FillBlank(x, y, width, height);
                 if ((int)_buffering <= 1) {
-                    cNTTMY();
-                    BjeZCe(x, y + _position, width, height);
+                    Update();
+                    ErasePixels(x, y + _position, width, height);
                     if ((int)_buffering <= 0) {
                         DrawCursor();
                     } else {
@@ -878,7 +878,7 @@ namespace Rebex.TerminalEmulation {
         /// </summary>
         private void EraseUncovered(System.Drawing.Rectangle oldRectangle, System.Drawing.Rectangle intersection) {
             if (intersection.IsEmpty) {
-                AydqFdZ(oldRectangle.X, oldRectangle.Y, oldRectangle.Width, oldRectangle.Height);
+                EraseArea(oldRectangle.X, oldRectangle.Y, oldRectangle.Width, oldRectangle.Height);
             } else {
                 _rectangles[0] = new System.Drawing.Rectangle(0, 0, _width, intersection.Top);
                 _rectangles[1] = new System.Drawing.Rectangle(0, intersection.Bottom, _width, _height - intersection.Bottom);
@@ -887,7 +887,7 @@ namespace Rebex.TerminalEmulation {
                 for (int i = 0; i < 4; i++) {
                     System.Drawing.Rectangle oldClipped = System.Drawing.Rectangle.Intersect(_rectangles[i], oldRectangle);
                     if (!oldClipped.IsEmpty) {
-                        AydqFdZ(oldClipped.X, oldClipped.Y, oldClipped.Width, oldClipped.Height);
+                        EraseArea(oldClipped.X, oldClipped.Y, oldClipped.Width, oldClipped.Height);
                     }
                 }
             }
@@ -896,9 +896,9 @@ namespace Rebex.TerminalEmulation {
         /// <summary>
         /// This moves a rectangle of cells and erases what the move uncovers. Both rectangles must
         /// be valid, and the buffer must be locked. In modes above 1, only the cells change and
-        /// biAeXvZ works out the redraw.
+        /// UnlockBuffer works out the redraw.
         /// </summary>
-        public void luCsnZ(int srcX, int srcY, int width, int height, int dstX, int dstY) {
+        public void MoveArea(int srcX, int srcY, int width, int height, int dstX, int dstY) {
             if (!IsValidArea(srcX, srcY, width, height))
                 return;
             if (!IsValidArea(dstX, dstY, width, height))
@@ -913,7 +913,7 @@ namespace Rebex.TerminalEmulation {
                     MoveCells(srcX, srcY, width, height, dstX, dstY);
                     EraseUncovered(oldRectangle, intersection);
                 } else {
-                    cNTTMY();
+                    Update();
                     if ((int)_buffering <= 0)
                         HideCursor();
                     MoveCells(srcX, srcY, width, height, dstX, dstY);
@@ -924,17 +924,17 @@ namespace Rebex.TerminalEmulation {
                         if (historyHeight > 0) {
                             int visibleHeight = Math.Min(Math.Max(0, Math.Max(oldRectangle.Bottom, newRectangle.Bottom) - historyHeight), height);
                             if (visibleHeight < height) {
-                                AdlkelZ(srcX, srcY + _position, width, height - visibleHeight, dstX, dstY + _position);
+                                MovePixels(srcX, srcY + _position, width, height - visibleHeight, dstX, dstY + _position);
                             }
                             if (visibleHeight > 0) {
-                                AAjYIz(dstX, dstY + _position + height - visibleHeight, width, visibleHeight);
+                                Invalidate(dstX, dstY + _position + height - visibleHeight, width, visibleHeight);
                             }
                         }
                     } else {
-                        AdlkelZ(srcX, srcY + _position, width, height, dstX, dstY + _position);
+                        MovePixels(srcX, srcY + _position, width, height, dstX, dstY + _position);
                     }
                     EraseUncovered(oldRectangle, intersection);
-                    cNTTMY();
+                    Update();
                     if ((int)_buffering <= 0)
                         DrawCursor();
                 }
@@ -964,12 +964,12 @@ namespace Rebex.TerminalEmulation {
         /// </summary>
         private void ScrollUp() {
             if ((_areaTop != 0) || (_areaBottom != _height)) {
-                luCsnZ(0, _areaTop + 1, _width, _areaBottom - _areaTop - 1, 0, _areaTop);
+                MoveArea(0, _areaTop + 1, _width, _areaBottom - _areaTop - 1, 0, _areaTop);
                 _cursor.Y--;
             } else {
                 bool skipScroll = false;
                 if ((int)_buffering <= 1) {
-                    cNTTMY();
+                    Update();
                     skipScroll = true;
                 } else if (_scrolled == 0) {
                     skipScroll = true;
@@ -980,8 +980,8 @@ namespace Rebex.TerminalEmulation {
                     _cursorVisibleOriginal = false;
                     bool cursorVisible = _cursorVisible;
                     _cursorVisible = false;
-                    AAjYIz(_cursorOriginal.X, _cursorOriginal.Y + _position, 1, 1);
-                    cNTTMY();
+                    Invalidate(_cursorOriginal.X, _cursorOriginal.Y + _position, 1, 1);
+                    Update();
                     _cursorVisible = cursorVisible;
                 }
                 if (_activeBuffer == ScreenBufferMode.Normal) {
@@ -1000,8 +1000,8 @@ namespace Rebex.TerminalEmulation {
                     if ((int)_buffering <= 1) {
                         _cursor.Y--;
                         ScrollSelection(1);
-                        AdlkelZ(0, 1, _width, _height - 1, 0, 0);
-                        BjeZCe(0, _height - 1, _width, 1);
+                        MovePixels(0, 1, _width, _height - 1, 0, 0);
+                        ErasePixels(0, _height - 1, _width, 1);
                         if ((int)_buffering < 1)
                             DrawCursor();
                     } else {
@@ -1025,14 +1025,14 @@ namespace Rebex.TerminalEmulation {
         /// This moves the cursor home and clears the screen. Optionally it also drops all history
         /// and returns the view to the live screen.
         /// </summary>
-        public void APypHG(bool clearBufferHistory) {
+        public void Clear(bool clearBufferHistory) {
             lock (_sync) {
-                bfwNkVZ(0, 0);
-                AydqFdZ(0, 0, _width, _height);
+                MoveCursor(0, 0);
+                EraseArea(0, 0, _width, _height);
                 if (clearBufferHistory) {
                     ClearSelection();
                     _history.Clear();
-                    cFHaqSZ(0);
+                    SetScrollPosition(0);
                 }
             }
         }
@@ -1043,7 +1043,7 @@ namespace Rebex.TerminalEmulation {
         /// history, which relies on history growing only by those rows while alternate, as
         /// ResizeBuffers arranges.
         /// </summary>
-        public void NgllG(ScreenBufferMode buffer, bool clear) {
+        public void SetBufferMode(ScreenBufferMode buffer, bool clear) {
             lock (_sync) {
                 if ((int)_buffering < 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is not locked.");
                 if (_activeBuffer == buffer)
@@ -1055,13 +1055,13 @@ namespace Rebex.TerminalEmulation {
                         // The lock is cycled to flush pending redraws and the selection before the
                         // contents are swapped. Mode 0 or 1 is entered again as Normal.
                         if ((int)buffering <= 1) {
-                            biAeXvZ();
+                            UnlockBuffer();
                             ClearSelection();
-                            bNVhrT(AutoWrapLevel.Normal);
+                            LockBuffer(AutoWrapLevel.Normal);
                         } else if ((_scrolled > 0 && _scrolled < _height) || (int)_selection >= 0) {
-                            biAeXvZ();
+                            UnlockBuffer();
                             ClearSelection();
-                            bNVhrT(buffering);
+                            LockBuffer(buffering);
                         }
                         bool bufferChanged = false;
                         if (_position != 0) {
@@ -1084,7 +1084,7 @@ namespace Rebex.TerminalEmulation {
                             }
                         }
                         if (bufferChanged) {
-                            bQTvceZ();
+                            OnScrollChanged();
                         }
                         // The two buffers swap places, so the screen left behind is kept in
                         // _cellsBack.
@@ -1100,7 +1100,7 @@ namespace Rebex.TerminalEmulation {
             }
         }
 
-        public int cmtzYOZ {
+        public int CursorX {
             get { return _cursor.X; }
         }
 
@@ -1108,7 +1108,7 @@ namespace Rebex.TerminalEmulation {
         /// The cursor may sit at _width after the last column is written while pending wrap. This
         /// value is clamped to a real column.
         /// </summary>
-        public int bLWsjDZ {
+        public int CursorColumn {
             get {
                 lock (_sync) {
                     return Math.Min(_cursor.X, _width - 1);
@@ -1116,11 +1116,11 @@ namespace Rebex.TerminalEmulation {
             }
         }
 
-        public int AAnerBZ {
+        public int CursorRow {
             get { return _cursor.Y; }
         }
 
-        public bool lCvNnZ {
+        public bool CursorVisible {
             get { return _cursorVisible; }
             set {
                 lock (_sync) {
@@ -1128,7 +1128,7 @@ namespace Rebex.TerminalEmulation {
                         return;
                     _cursorVisible = value;
                     if ((int)_buffering <= 0) {
-                        AAjYIz(_cursor.X, _cursor.Y + _position, 1, 1);
+                        Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
                     }
                 }
             }
@@ -1142,8 +1142,8 @@ namespace Rebex.TerminalEmulation {
             if (_cursorVisible) {
                 _cursorVisible = false;
                 if (_cursor.X < _width) {
-                    AAjYIz(_cursor.X, _cursor.Y + _position, 1, 1);
-                    cNTTMY();
+                    Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
+                    Update();
                 }
                 _cursorVisible = true;
             }
@@ -1151,8 +1151,8 @@ namespace Rebex.TerminalEmulation {
 
         private void DrawCursor() {
             if (_cursorVisible) {
-                AAjYIz(_cursor.X, _cursor.Y + _position, 1, 1);
-                cNTTMY();
+                Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
+                Update();
             }
         }
 
@@ -1164,7 +1164,7 @@ namespace Rebex.TerminalEmulation {
             get { return _width; }
         }
 
-        public TerminalCell[] wuJJPZ {
+        public TerminalCell[] Cells {
             get { return _cells; }
         }
 
@@ -1172,7 +1172,7 @@ namespace Rebex.TerminalEmulation {
         /// This moves the cursor, clamped to the screen. When unlocked, both the old and new cursor
         /// cells are repainted.
         /// </summary>
-        public void bfwNkVZ(int x, int y) {
+        public void MoveCursor(int x, int y) {
             int tempx, tempy;
             lock (_sync) {
                 tempx = _cursor.X;
@@ -1180,8 +1180,8 @@ namespace Rebex.TerminalEmulation {
                 _cursor.X = Math.Max(Math.Min(x, _width - 1), 0);
                 _cursor.Y = Math.Max(Math.Min(y, _height - 1), 0);
                 if (_cursorVisible && (int)_buffering <= 0) {
-                    AAjYIz(tempx, tempy + _position, 1, 1);
-                    AAjYIz(_cursor.X, _cursor.Y + _position, 1, 1);
+                    Invalidate(tempx, tempy + _position, 1, 1);
+                    Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
                 }
             }
         }
@@ -1190,7 +1190,7 @@ namespace Rebex.TerminalEmulation {
         /// This writes text at the cursor and handles BEL, BS, DEL, CR, LF and TAB. It tracks the
         /// span of the row that changed and invalidates it once per row instead of once per cell.
         /// </summary>
-        public void ByklbC(string s) {
+        public void Print(string s) {
             TerminalCell cell;
             int invalidStart, invalidEnd, end;
             bool visible;
@@ -1233,10 +1233,10 @@ namespace Rebex.TerminalEmulation {
                                 if (_cursor.X < invalidStart) {
                                     invalidStart = _cursor.X;
                                 }
-                            } else if ((_cursor.Y > 0) && _options.CIkjKTZ) {
+                            } else if ((_cursor.Y > 0) && _options.BackspaceWraps) {
                                 if ((int)_buffering <= 1) {
                                     if (invalidEnd > invalidStart)
-                                        AAjYIz(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart, 1);
+                                        Invalidate(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart, 1);
                                     invalidStart = _width - 1;
                                     if (!visible) {
                                         invalidEnd = invalidStart;
@@ -1261,9 +1261,9 @@ namespace Rebex.TerminalEmulation {
                             // 5 goes to column 8, and one at column 8 goes to column 16.
                             _cursor.X = (_cursor.X | 7) + 1;
                             if (_cursor.X >= _width) {
-                                if (!_options.ANtOTXZ) {
+                                if (!_options.AutoWrap) {
                                     _cursor.X = _width - 1;
-                                } else if ((_cursor.X > _width) || _options.corwdsZ) {
+                                } else if ((_cursor.X > _width) || _options.WrapImmediately) {
                                     newLine = true;
                                     break;
                                 } else {
@@ -1297,10 +1297,10 @@ namespace Rebex.TerminalEmulation {
                                 // Without the wrap option, the cursor sticks at the last column,
                                 // so later characters overwrite it.
                                 if (_cursor.X >= _width) {
-                                    if (!_options.ANtOTXZ) {
+                                    if (!_options.AutoWrap) {
                                         _cursor.X = _width - 1;
                                     } else {
-                                        newLine = (_cursor.X > _width) || _options.corwdsZ;
+                                        newLine = (_cursor.X > _width) || _options.WrapImmediately;
                                         break;
                                     }
                                 }
@@ -1323,7 +1323,7 @@ namespace Rebex.TerminalEmulation {
                         c = '\0';
                     }
                     if ((int)_buffering <= 1 && invalidEnd >= invalidStart) {
-                        AAjYIz(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart + 1, 1);
+                        Invalidate(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart + 1, 1);
                     }
                     // Only LF keeps the column. CR, and a wrap by LF at the edge, return to column
                     // 0.
@@ -1348,21 +1348,21 @@ namespace Rebex.TerminalEmulation {
                         invalidEnd++;
                 }
                 if (((int)_buffering <= 1) && (invalidEnd > invalidStart)) {
-                    AAjYIz(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart, 1);
+                    Invalidate(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart, 1);
                 }
                 if ((int)_buffering <= 0)
-                    cNTTMY();
+                    Update();
             }
         }
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
-        public Bitmap BhNBOiZ(TerminalFont font) {
+        public Bitmap ToBitmap(TerminalFont font) {
             lock (_sync) {
                 // The bitmap size is the cell count times the font cell size. For example, 80x24
                 // cells in an 8x16 font give 640x384 pixels.
                 Bitmap result = new Bitmap(_width * font.Width, _height * font.Height);
                 using (var graphics = Graphics.FromImage(result)) {
-                    DaDvz(graphics, font, 0, 0, _width, _height);
+                    Draw(graphics, font, 0, 0, _width, _height);
                 }
                 return result;
             }
@@ -1374,14 +1374,14 @@ namespace Rebex.TerminalEmulation {
         /// with the default background.
         /// </summary>
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
-        public void DaDvz(System.Drawing.Graphics graphics, TerminalFont font, int x1, int y1, int width, int height) {
+        public void Draw(System.Drawing.Graphics graphics, TerminalFont font, int x1, int y1, int width, int height) {
             lock (_sync) {
                 GdiSolidBrush defaultBrush = _brushes[0];
                 if (_options.ColorScheme != ColorScheme.Color) {
                     int foreground = 0;
                     int background = 0;
                     FontStyle style;
-                    _options.BjNQYR(_palette, false, ConsoleUnderline.None, false, false, ref foreground, ref background, out style);
+                    _options.ApplyColorScheme(_palette, false, ConsoleUnderline.None, false, false, ref foreground, ref background, out style);
                     if (background < 16) {
                         if (_brushes[background] == null) {
                             _brushes[background] = new GdiSolidBrush(_palette.GetColor(background));
@@ -1461,9 +1461,9 @@ namespace Rebex.TerminalEmulation {
                                 int foreground = cell.ForeColor;
                                 int background = cell.BackColor;
                                 if (_options.ColorScheme == ColorScheme.Color) {
-                                    customStyle = _options.BVsHhaZ(cell.Italic, cell.Underline, cell.Bold, cell.Blink);
+                                    customStyle = _options.GetFontStyle(cell.Italic, cell.Underline, cell.Bold, cell.Blink);
                                 } else {
-                                    _options.BjNQYR(_palette, cell.Italic, cell.Underline, cell.Bold, cell.Blink, ref foreground, ref background, out customStyle);
+                                    _options.ApplyColorScheme(_palette, cell.Italic, cell.Underline, cell.Bold, cell.Blink, ref foreground, ref background, out customStyle);
                                 }
                                 bool iscur = false;
                                 bool issel = false;
@@ -1649,11 +1649,11 @@ namespace Rebex.TerminalEmulation {
                     for (i = 0; i < cells2.Length; i++) {
                         if (currentBack != cells2[i].BackColor) {
                             currentBack = cells2[i].BackColor;
-                            temp.Add(TerminalPalette.buTnKq(currentBack, false));
+                            temp.Add(TerminalPalette.GetSgrParameter(currentBack, false));
                         }
                         if (currentForeground != cells2[i].ForeColor) {
                             currentForeground = cells2[i].ForeColor;
-                            temp.Add(TerminalPalette.buTnKq(currentForeground, true));
+                            temp.Add(TerminalPalette.GetSgrParameter(currentForeground, true));
                         }
                         if (currentUnderline != cells2[i].Underline) {
                             currentUnderline = cells2[i].Underline;
@@ -1793,7 +1793,7 @@ namespace Rebex.TerminalEmulation {
 
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
         private void SaveImage(System.IO.Stream output, TerminalFont font, ImageFormat format) {
-            using (Bitmap image = BhNBOiZ(font)) {
+            using (Bitmap image = ToBitmap(font)) {
                 image.Save(output, format);
             }
         }

@@ -163,7 +163,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Auto-wrap is on.
 		/// </summary>
-		internal bool ANtOTXZ
+		internal bool AutoWrap
 		{
 			get { return _autoWrapMode != AutoWrapMode.Off; }
 		}
@@ -171,7 +171,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// The cursor wraps as soon as it passes the right edge instead of waiting for the next character.
 		/// </summary>
-		internal bool corwdsZ
+		internal bool WrapImmediately
 		{
 			get { return _autoWrapMode == AutoWrapMode.Dos; }
 		}
@@ -179,7 +179,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// A backspace at column 0 moves to the end of the row above.
 		/// </summary>
-		internal bool CIkjKTZ
+		internal bool BackspaceWraps
 		{
 			get { return _autoWrapMode == AutoWrapMode.Dos; }
 		}
@@ -187,7 +187,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Returns the font style of a cell; blinking text adds the styles that <see cref="BlinkingText"/> names.
 		/// </summary>
-		internal FontStyle BVsHhaZ(bool italic, ConsoleUnderline underline, bool bold, bool blink)
+		internal FontStyle GetFontStyle(bool italic, ConsoleUnderline underline, bool bold, bool blink)
 		{
 			if (blink)
 			{
@@ -210,9 +210,9 @@ namespace Rebex.TerminalEmulation
 		/// Maps the colors and style of a cell under the Monochrome (white on black) and Custom color
 		/// schemes; blinking text is then changed as <see cref="BlinkingText"/> says.
 		/// </summary>
-		internal void BjNQYR(TerminalPalette palette, bool italic, ConsoleUnderline underline, bool bold, bool blink, ref int foreground, ref int background, out FontStyle style)
+		internal void ApplyColorScheme(TerminalPalette palette, bool italic, ConsoleUnderline underline, bool bold, bool blink, ref int foreground, ref int background, out FontStyle style)
 		{
-			style = BVsHhaZ(italic, underline, bold, blink);
+			style = GetFontStyle(italic, underline, bold, blink);
 			if (_colorScheme == ColorScheme.Monochrome)
 			{
 				foreground = bold ? 15 : 7;

@@ -67,7 +67,7 @@ namespace Rebex.TerminalEmulation
 		/// <summary>
 		/// Returns the SGR parameter text that selects the color index as foreground or background.
 		/// </summary>
-		internal static string buTnKq(int index, bool foreground)
+		internal static string GetSgrParameter(int index, bool foreground)
 		{
 			if (index < 8)
 				return ((foreground ? 30 : 40) + index).ToString(CultureInfo.InvariantCulture);

@@ -87,7 +87,7 @@ namespace Rebex.TerminalEmulation
 		{
 			if (_run.Length > 0)
 			{
-				_console.ByklbC(_run.ToString());
+				_console.Print(_run.ToString());
 				_run.Length = 0;
 			}
 		}
@@ -268,10 +268,10 @@ namespace Rebex.TerminalEmulation
 					RestoreCursor();
 					break;
 				case 'D':
-					_console.ByklbC("\n");
+					_console.Print("\n");
 					break;
 				case 'E':
-					_console.ByklbC("\r\n");
+					_console.Print("\r\n");
 					break;
 				case 'M':
 					ReverseIndex();
@@ -345,8 +345,8 @@ namespace Rebex.TerminalEmulation
 
 			int width = _console.Width;
 			int height = _console.Height;
-			int x = _console.bLWsjDZ;
-			int y = _console.AAnerBZ;
+			int x = _console.CursorColumn;
+			int y = _console.CursorRow;
 			int n = Parameter(0, 1);
 
 			if (marker != '\0')
@@ -359,35 +359,35 @@ namespace Rebex.TerminalEmulation
 			switch (final)
 			{
 				case 'A':
-					_console.bfwNkVZ(x, Math.Max(y - n, y >= _console.CqJPZM ? _console.CqJPZM : 0));
+					_console.MoveCursor(x, Math.Max(y - n, y >= _console.ScrollRegionTop ? _console.ScrollRegionTop : 0));
 					break;
 				case 'B':
 				case 'e':
-					_console.bfwNkVZ(x, Math.Min(y + n, y <= _console.bPYaKY ? _console.bPYaKY : height - 1));
+					_console.MoveCursor(x, Math.Min(y + n, y <= _console.ScrollRegionBottom ? _console.ScrollRegionBottom : height - 1));
 					break;
 				case 'C':
 				case 'a':
-					_console.bfwNkVZ(x + n, y);
+					_console.MoveCursor(x + n, y);
 					break;
 				case 'D':
-					_console.bfwNkVZ(x - n, y);
+					_console.MoveCursor(x - n, y);
 					break;
 				case 'E':
-					_console.bfwNkVZ(0, y + n);
+					_console.MoveCursor(0, y + n);
 					break;
 				case 'F':
-					_console.bfwNkVZ(0, y - n);
+					_console.MoveCursor(0, y - n);
 					break;
 				case 'G':
 				case '`':
-					_console.bfwNkVZ(n - 1, y);
+					_console.MoveCursor(n - 1, y);
 					break;
 				case 'H':
 				case 'f':
-					_console.bfwNkVZ(Parameter(1, 1) - 1, n - 1);
+					_console.MoveCursor(Parameter(1, 1) - 1, n - 1);
 					break;
 				case 'd':
-					_console.bfwNkVZ(x, n - 1);
+					_console.MoveCursor(x, n - 1);
 					break;
 				case 'J':
 					EraseDisplay(Parameter(0, 0), x, y, width, height);
@@ -396,18 +396,18 @@ namespace Rebex.TerminalEmulation
 					switch (Parameter(0, 0))
 					{
 						case 0:
-							_console.AydqFdZ(x, y, width - x, 1);
+							_console.EraseArea(x, y, width - x, 1);
 							break;
 						case 1:
-							_console.AydqFdZ(0, y, x + 1, 1);
+							_console.EraseArea(0, y, x + 1, 1);
 							break;
 						case 2:
-							_console.AydqFdZ(0, y, width, 1);
+							_console.EraseArea(0, y, width, 1);
 							break;
 					}
 					break;
 				case 'X':
-					_console.AydqFdZ(x, y, Math.Min(n, width - x), 1);
+					_console.EraseArea(x, y, Math.Min(n, width - x), 1);
 					break;
 				case '@':
 					InsertCharacters(n);
@@ -422,18 +422,18 @@ namespace Rebex.TerminalEmulation
 					DeleteLines(n);
 					break;
 				case 'S':
-					ScrollRegion(_console.CqJPZM, n, true);
+					ScrollRegion(_console.ScrollRegionTop, n, true);
 					break;
 				case 'T':
-					ScrollRegion(_console.CqJPZM, n, false);
+					ScrollRegion(_console.ScrollRegionTop, n, false);
 					break;
 				case 'r':
 					int top = Parameter(0, 1) - 1;
 					int bottom = Parameter(1, height) - 1;
 					if (top < bottom && bottom < height)
 					{
-						_console.lOKzt(top, bottom);
-						_console.bfwNkVZ(0, 0);
+						_console.SetScrollRegion(top, bottom);
+						_console.MoveCursor(0, 0);
 					}
 					break;
 				case 's':
@@ -458,7 +458,7 @@ namespace Rebex.TerminalEmulation
 				case 't':
 					// CSI 8 ; rows ; columns t asks for a new size; 0 or a missing value keeps the current one.
 					if (Parameter(0, 0) == 8)
-						_console.bQTEOi(Parameter(2, width), Parameter(1, height));
+						_console.RequestResize(Parameter(2, width), Parameter(1, height));
 					break;
 			}
 		}
@@ -479,21 +479,21 @@ namespace Rebex.TerminalEmulation
 							_options.AutoWrapMode = AutoWrapMode.On;
 						break;
 					case 25:
-						_console.lCvNnZ = set;
+						_console.CursorVisible = set;
 						break;
 					case 47:
 					case 1047:
-						_console.NgllG(set ? ScreenBufferMode.Alternate : ScreenBufferMode.Normal, set && _parameters[i] == 1047);
+						_console.SetBufferMode(set ? ScreenBufferMode.Alternate : ScreenBufferMode.Normal, set && _parameters[i] == 1047);
 						break;
 					case 1049:
 						if (set)
 						{
 							SaveCursor();
-							_console.NgllG(ScreenBufferMode.Alternate, true);
+							_console.SetBufferMode(ScreenBufferMode.Alternate, true);
 						}
 						else
 						{
-							_console.NgllG(ScreenBufferMode.Normal, false);
+							_console.SetBufferMode(ScreenBufferMode.Normal, false);
 							RestoreCursor();
 						}
 						break;
@@ -506,52 +506,52 @@ namespace Rebex.TerminalEmulation
 			switch (mode)
 			{
 				case 0:
-					_console.AydqFdZ(x, y, width - x, 1);
-					_console.AydqFdZ(0, y + 1, width, height - y - 1);
+					_console.EraseArea(x, y, width - x, 1);
+					_console.EraseArea(0, y + 1, width, height - y - 1);
 					break;
 				case 1:
-					_console.AydqFdZ(0, 0, width, y);
-					_console.AydqFdZ(0, y, x + 1, 1);
+					_console.EraseArea(0, 0, width, y);
+					_console.EraseArea(0, y, x + 1, 1);
 					break;
 				case 2:
-					_console.AydqFdZ(0, 0, width, height);
+					_console.EraseArea(0, 0, width, height);
 					break;
 				case 3:
 					// Clears the screen and drops the history; the history is cleared with the
 					// buffer unlocked, as the console requires.
-					_console.biAeXvZ();
+					_console.UnlockBuffer();
 					try
 					{
-						_console.APypHG(true);
+						_console.Clear(true);
 					}
 					finally
 					{
-						_console.bNVhrT(AutoWrapLevel.Normal);
+						_console.LockBuffer(AutoWrapLevel.Normal);
 					}
-					_console.bfwNkVZ(x, y);
+					_console.MoveCursor(x, y);
 					break;
 			}
 		}
 
 		private void InsertCharacters(int count)
 		{
-			int x = _console.bLWsjDZ;
-			int y = _console.AAnerBZ;
+			int x = _console.CursorColumn;
+			int y = _console.CursorRow;
 			int rest = _console.Width - x;
 			if (count < rest)
-				_console.luCsnZ(x, y, rest - count, 1, x + count, y);
-			_console.AydqFdZ(x, y, Math.Min(count, rest), 1);
+				_console.MoveArea(x, y, rest - count, 1, x + count, y);
+			_console.EraseArea(x, y, Math.Min(count, rest), 1);
 		}
 
 		private void DeleteCharacters(int count)
 		{
-			int x = _console.bLWsjDZ;
-			int y = _console.AAnerBZ;
+			int x = _console.CursorColumn;
+			int y = _console.CursorRow;
 			int rest = _console.Width - x;
 			if (count < rest)
-				_console.luCsnZ(x + count, y, rest - count, 1, x, y);
+				_console.MoveArea(x + count, y, rest - count, 1, x, y);
 			count = Math.Min(count, rest);
-			_console.AydqFdZ(x + rest - count, y, count, 1);
+			_console.EraseArea(x + rest - count, y, count, 1);
 		}
 
 		/// <summary>
@@ -562,45 +562,45 @@ namespace Rebex.TerminalEmulation
 		private void ScrollRegion(int top, int count, bool up)
 		{
 			int width = _console.Width;
-			int rows = _console.bPYaKY - top + 1;
+			int rows = _console.ScrollRegionBottom - top + 1;
 			if (rows <= 0)
 				return;
 			count = Math.Min(count, rows);
 			if (count < rows)
 			{
 				if (up)
-					_console.luCsnZ(0, top + count, width, rows - count, 0, top);
+					_console.MoveArea(0, top + count, width, rows - count, 0, top);
 				else
-					_console.luCsnZ(0, top, width, rows - count, 0, top + count);
+					_console.MoveArea(0, top, width, rows - count, 0, top + count);
 			}
-			_console.AydqFdZ(0, up ? top + rows - count : top, width, count);
+			_console.EraseArea(0, up ? top + rows - count : top, width, count);
 		}
 
 		private void InsertLines(int count)
 		{
-			int y = _console.AAnerBZ;
-			if (y < _console.CqJPZM || y > _console.bPYaKY)
+			int y = _console.CursorRow;
+			if (y < _console.ScrollRegionTop || y > _console.ScrollRegionBottom)
 				return;
 			ScrollRegion(y, count, false);
-			_console.bfwNkVZ(0, y);
+			_console.MoveCursor(0, y);
 		}
 
 		private void DeleteLines(int count)
 		{
-			int y = _console.AAnerBZ;
-			if (y < _console.CqJPZM || y > _console.bPYaKY)
+			int y = _console.CursorRow;
+			if (y < _console.ScrollRegionTop || y > _console.ScrollRegionBottom)
 				return;
 			ScrollRegion(y, count, true);
-			_console.bfwNkVZ(0, y);
+			_console.MoveCursor(0, y);
 		}
 
 		private void ReverseIndex()
 		{
-			int y = _console.AAnerBZ;
-			if (y == _console.CqJPZM)
+			int y = _console.CursorRow;
+			if (y == _console.ScrollRegionTop)
 				ScrollRegion(y, 1, false);
 			else
-				_console.bfwNkVZ(_console.bLWsjDZ, y - 1);
+				_console.MoveCursor(_console.CursorColumn, y - 1);
 		}
 
 		private void SelectGraphicRendition()
@@ -616,35 +616,35 @@ namespace Rebex.TerminalEmulation
 						ResetAttributes();
 						break;
 					case 1:
-						_console.BEvWUUZ = TextIntensity.Bold;
+						_console.Intensity = TextIntensity.Bold;
 						break;
 					case 2:
-						_console.BEvWUUZ = TextIntensity.Faint;
+						_console.Intensity = TextIntensity.Faint;
 						break;
 					case 22:
-						_console.BEvWUUZ = TextIntensity.Normal;
+						_console.Intensity = TextIntensity.Normal;
 						break;
 					case 3:
 					case 23:
-						_console.cQKssf = p == 3;
+						_console.Italic = p == 3;
 						break;
 					case 4:
-						_console.cxVSkt = ConsoleUnderline.Single;
+						_console.Underline = ConsoleUnderline.Single;
 						break;
 					case 21:
-						_console.cxVSkt = ConsoleUnderline.Double;
+						_console.Underline = ConsoleUnderline.Double;
 						break;
 					case 24:
-						_console.cxVSkt = ConsoleUnderline.None;
+						_console.Underline = ConsoleUnderline.None;
 						break;
 					case 5:
-						_console.bnGJBwZ = TextBlinkMode.Slow;
+						_console.Blinking = TextBlinkMode.Slow;
 						break;
 					case 6:
-						_console.bnGJBwZ = TextBlinkMode.Rapid;
+						_console.Blinking = TextBlinkMode.Rapid;
 						break;
 					case 25:
-						_console.bnGJBwZ = TextBlinkMode.None;
+						_console.Blinking = TextBlinkMode.None;
 						break;
 					case 7:
 					case 27:
@@ -695,10 +695,10 @@ namespace Rebex.TerminalEmulation
 			_foreground = 7;
 			_background = 0;
 			_inverse = false;
-			_console.BEvWUUZ = TextIntensity.Normal;
-			_console.cQKssf = false;
-			_console.cxVSkt = ConsoleUnderline.None;
-			_console.bnGJBwZ = TextBlinkMode.None;
+			_console.Intensity = TextIntensity.Normal;
+			_console.Italic = false;
+			_console.Underline = ConsoleUnderline.None;
+			_console.Blinking = TextBlinkMode.None;
 		}
 
 		/// <summary>
@@ -706,21 +706,21 @@ namespace Rebex.TerminalEmulation
 		/// </summary>
 		private void ApplyColors()
 		{
-			_console.crWEavZ = _inverse ? _background : _foreground;
-			_console.ChsVEL = _inverse ? _foreground : _background;
+			_console.ForeColor = _inverse ? _background : _foreground;
+			_console.BackColor = _inverse ? _foreground : _background;
 		}
 
 		private void SaveCursor()
 		{
-			_saved.X = _console.bLWsjDZ;
-			_saved.Y = _console.AAnerBZ;
+			_saved.X = _console.CursorColumn;
+			_saved.Y = _console.CursorRow;
 			_saved.Foreground = _foreground;
 			_saved.Background = _background;
 			_saved.Inverse = _inverse;
-			_saved.Italic = _console.cQKssf;
-			_saved.Underline = _console.cxVSkt;
-			_saved.Intensity = _console.BEvWUUZ;
-			_saved.Blink = _console.bnGJBwZ;
+			_saved.Italic = _console.Italic;
+			_saved.Underline = _console.Underline;
+			_saved.Intensity = _console.Intensity;
+			_saved.Blink = _console.Blinking;
 			_saved.LineDrawingG0 = _lineDrawingG0;
 			_saved.LineDrawingG1 = _lineDrawingG1;
 			_saved.ShiftOut = _shiftOut;
@@ -731,15 +731,15 @@ namespace Rebex.TerminalEmulation
 			_foreground = _saved.Foreground;
 			_background = _saved.Background;
 			_inverse = _saved.Inverse;
-			_console.cQKssf = _saved.Italic;
-			_console.cxVSkt = _saved.Underline;
-			_console.BEvWUUZ = _saved.Intensity;
-			_console.bnGJBwZ = _saved.Blink;
+			_console.Italic = _saved.Italic;
+			_console.Underline = _saved.Underline;
+			_console.Intensity = _saved.Intensity;
+			_console.Blinking = _saved.Blink;
 			_lineDrawingG0 = _saved.LineDrawingG0;
 			_lineDrawingG1 = _saved.LineDrawingG1;
 			_shiftOut = _saved.ShiftOut;
 			ApplyColors();
-			_console.bfwNkVZ(_saved.X, _saved.Y);
+			_console.MoveCursor(_saved.X, _saved.Y);
 		}
 
 		private void FullReset()
@@ -751,10 +751,10 @@ namespace Rebex.TerminalEmulation
 			_lineDrawingG0 = _lineDrawingG1 = _shiftOut = false;
 			_applicationCursorKeys = _options.CursorKeyMode == CursorKeyMode.Application;
 			_applicationKeypad = false;
-			_console.NgllG(ScreenBufferMode.Normal, false);
-			_console.lOKzt(-1, -1);
-			_console.lCvNnZ = true;
-			_console.APypHG(false);
+			_console.SetBufferMode(ScreenBufferMode.Normal, false);
+			_console.SetScrollRegion(-1, -1);
+			_console.CursorVisible = true;
+			_console.Clear(false);
 		}
 
 		/// <summary>
@@ -766,24 +766,24 @@ namespace Rebex.TerminalEmulation
 		{
 			if (escape == '=')
 			{
-				_console.bfwNkVZ(arguments[1] - 32, arguments[0] - 32);
+				_console.MoveCursor(arguments[1] - 32, arguments[0] - 32);
 				return;
 			}
-			int x = _console.bLWsjDZ;
-			int y = _console.AAnerBZ;
+			int x = _console.CursorColumn;
+			int y = _console.CursorRow;
 			switch (arguments[0])
 			{
 				case '1':
-					_console.APypHG(false);
+					_console.Clear(false);
 					break;
 				case '2':
-					_console.bfwNkVZ(0, 0);
+					_console.MoveCursor(0, 0);
 					break;
 				case '3':
 					EraseDisplay(0, x, y, _console.Width, _console.Height);
 					break;
 				case '4':
-					_console.AydqFdZ(x, y, _console.Width - x, 1);
+					_console.EraseArea(x, y, _console.Width - x, 1);
 					break;
 			}
 		}

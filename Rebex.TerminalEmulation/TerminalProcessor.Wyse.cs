@@ -41,21 +41,21 @@ namespace Rebex.TerminalEmulation
 					return;
 			}
 			Flush();
-			int x = _console.bLWsjDZ;
-			int y = _console.AAnerBZ;
+			int x = _console.CursorColumn;
+			int y = _console.CursorRow;
 			switch (c)
 			{
 				case '\u000b':
-					_console.bfwNkVZ(x, y - 1);
+					_console.MoveCursor(x, y - 1);
 					break;
 				case '\u000c':
-					_console.bfwNkVZ(x + 1, y);
+					_console.MoveCursor(x + 1, y);
 					break;
 				case '\u001e':
-					_console.bfwNkVZ(0, 0);
+					_console.MoveCursor(0, 0);
 					break;
 				case '\u001a':
-					_console.APypHG(false);
+					_console.Clear(false);
 					break;
 			}
 		}
@@ -116,12 +116,12 @@ namespace Rebex.TerminalEmulation
 		private void WyseEscape(char escape, string arguments)
 		{
 			int width = _console.Width;
-			int x = _console.bLWsjDZ;
-			int y = _console.AAnerBZ;
+			int x = _console.CursorColumn;
+			int y = _console.CursorRow;
 			switch (escape)
 			{
 				case '=':
-					_console.bfwNkVZ(arguments[1] - 32, arguments[0] - 32);
+					_console.MoveCursor(arguments[1] - 32, arguments[0] - 32);
 					break;
 				case 'a':
 					// ESC a rr R ccc C: row and column in decimal, counted from 1.
@@ -129,16 +129,16 @@ namespace Rebex.TerminalEmulation
 					int row, column;
 					if (r > 0 && int.TryParse(arguments.Substring(0, r), out row)
 						&& int.TryParse(arguments.Substring(r + 1, arguments.Length - r - 2), out column))
-						_console.bfwNkVZ(column - 1, row - 1);
+						_console.MoveCursor(column - 1, row - 1);
 					break;
 				case '*':
 				case '+':
 				case ';':
-					_console.APypHG(false);
+					_console.Clear(false);
 					break;
 				case 'T':
 				case 't':
-					_console.AydqFdZ(x, y, width - x, 1);
+					_console.EraseArea(x, y, width - x, 1);
 					break;
 				case 'Y':
 				case 'y':
@@ -161,7 +161,7 @@ namespace Rebex.TerminalEmulation
 					break;
 				case '`':
 					if (arguments[0] == '0' || arguments[0] == '1')
-						_console.lCvNnZ = arguments[0] == '1';
+						_console.CursorVisible = arguments[0] == '1';
 					break;
 			}
 		}
@@ -178,10 +178,10 @@ namespace Rebex.TerminalEmulation
 				bits = (code - 'p') | 0x40;
 			else
 				return;
-			_console.bnGJBwZ = (bits & 2) != 0 ? TextBlinkMode.Slow : TextBlinkMode.None;
+			_console.Blinking = (bits & 2) != 0 ? TextBlinkMode.Slow : TextBlinkMode.None;
 			_inverse = (bits & 4) != 0;
-			_console.cxVSkt = (bits & 8) != 0 ? ConsoleUnderline.Single : ConsoleUnderline.None;
-			_console.BEvWUUZ = (bits & 0x40) != 0 ? TextIntensity.Faint : TextIntensity.Normal;
+			_console.Underline = (bits & 8) != 0 ? ConsoleUnderline.Single : ConsoleUnderline.None;
+			_console.Intensity = (bits & 0x40) != 0 ? TextIntensity.Faint : TextIntensity.Normal;
 			ApplyColors();
 		}
 	}

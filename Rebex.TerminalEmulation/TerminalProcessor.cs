@@ -121,14 +121,14 @@ namespace Rebex.TerminalEmulation
 			if (handler != null)
 				handler(this, new DataReceivedEventArgs(raw, stripped));
 
-			_console.bNVhrT(AutoWrapLevel.Normal);
+			_console.LockBuffer(AutoWrapLevel.Normal);
 			try
 			{
 				Interpret(raw);
 			}
 			finally
 			{
-				_console.biAeXvZ();
+				_console.UnlockBuffer();
 			}
 		}
 

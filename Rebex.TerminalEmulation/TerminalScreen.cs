@@ -38,7 +38,7 @@ namespace Rebex.TerminalEmulation
 				throw ExceptionUtility.ArgumentOutOfRange("height", height, "Argument is out of range of valid values.");
 
 			TerminalScreenRegion region = new TerminalScreenRegion(width, height);
-			TerminalCell[] cells = _console.wuJJPZ;
+			TerminalCell[] cells = _console.Cells;
 			for (int y = 0; y < height; y++)
 				Array.Copy(cells, (row + y) * columns + column, region.Cells, y * width, width);
 			return region;
