@@ -632,7 +632,7 @@ namespace Rebex.TerminalEmulation {
                 _scrolled = 0;
                 _cursorOriginal = _cursor;
                 _cursorVisibleOriginal = _cursorVisible;
-                if ((int)buffering <= 1)
+                if (buffering <= AutoWrapLevel.Low)
                     return;
                 if (_position == 0) {
                     Array.Copy(_cells, 0, _original, 0, _cells.Length);
@@ -674,8 +674,8 @@ namespace Rebex.TerminalEmulation {
                 }
                 // Modes 0 and 1 keep no snapshot, so only the two cursor cells (the current one
                 // and the one at lock time) are repainted. Mode 0 repaints nothing here.
-                if ((int)buffering <= 1) {
-                    if ((int)buffering > 0) {
+                if (buffering <= AutoWrapLevel.Low) {
+                    if (buffering > AutoWrapLevel.None) {
                         if (_cursorVisible && (_cursor.X < _width)) {
                             Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
                         }
@@ -854,10 +854,10 @@ namespace Rebex.TerminalEmulation {
             lock (_sync) {
                 ClearSelection();
                 FillBlank(x, y, width, height);
-                if ((int)_buffering <= 1) {
+                if (_buffering <= AutoWrapLevel.Low) {
                     Update();
                     ErasePixels(x, y + _position, width, height);
-                    if ((int)_buffering <= 0) {
+                    if (_buffering <= AutoWrapLevel.None) {
                         DrawCursor();
                     } else {
                         // Any pending scroll is folded into the recorded cursor here and reset, so
@@ -909,12 +909,12 @@ namespace Rebex.TerminalEmulation {
                 System.Drawing.Rectangle oldRectangle = new System.Drawing.Rectangle(srcX, srcY, width, height);
                 System.Drawing.Rectangle newRectangle = new System.Drawing.Rectangle(dstX, dstY, width, height);
                 System.Drawing.Rectangle intersection = System.Drawing.Rectangle.Intersect(oldRectangle, newRectangle);
-                if ((int)_buffering > 1) {
+                if (_buffering > AutoWrapLevel.Low) {
                     MoveCells(srcX, srcY, width, height, dstX, dstY);
                     EraseUncovered(oldRectangle, intersection);
                 } else {
                     Update();
-                    if ((int)_buffering <= 0)
+                    if (_buffering <= AutoWrapLevel.None)
                         HideCursor();
                     MoveCells(srcX, srcY, width, height, dstX, dstY);
                     // When scrolled back, only rows that are still visible can move as pixels.
@@ -935,7 +935,7 @@ namespace Rebex.TerminalEmulation {
                     }
                     EraseUncovered(oldRectangle, intersection);
                     Update();
-                    if ((int)_buffering <= 0)
+                    if (_buffering <= AutoWrapLevel.None)
                         DrawCursor();
                 }
             }
@@ -968,7 +968,7 @@ namespace Rebex.TerminalEmulation {
                 _cursor.Y--;
             } else {
                 bool skipScroll = false;
-                if ((int)_buffering <= 1) {
+                if (_buffering <= AutoWrapLevel.Low) {
                     Update();
                     skipScroll = true;
                 } else if (_scrolled == 0) {
@@ -997,12 +997,12 @@ namespace Rebex.TerminalEmulation {
                 MoveCells(0, 1, _width, _height - 1, 0, 0);
                 FillBlank(0, _height - 1, _width, 1);
                 if (_position == 0) {
-                    if ((int)_buffering <= 1) {
+                    if (_buffering <= AutoWrapLevel.Low) {
                         _cursor.Y--;
                         ScrollSelection(1);
                         MovePixels(0, 1, _width, _height - 1, 0, 0);
                         ErasePixels(0, _height - 1, _width, 1);
-                        if ((int)_buffering < 1)
+                        if (_buffering < AutoWrapLevel.Low)
                             DrawCursor();
                     } else {
                         _cursor.Y--;
@@ -1054,7 +1054,7 @@ namespace Rebex.TerminalEmulation {
                         AutoWrapLevel buffering = _buffering;
                         // The lock is cycled to flush pending redraws and the selection before the
                         // contents are swapped. Mode 0 or 1 is entered again as Normal.
-                        if ((int)buffering <= 1) {
+                        if (buffering <= AutoWrapLevel.Low) {
                             UnlockBuffer();
                             ClearSelection();
                             LockBuffer(AutoWrapLevel.Normal);
@@ -1127,7 +1127,7 @@ namespace Rebex.TerminalEmulation {
                     if (_cursorVisible == value)
                         return;
                     _cursorVisible = value;
-                    if ((int)_buffering <= 0) {
+                    if (_buffering <= AutoWrapLevel.None) {
                         Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
                     }
                 }
@@ -1179,7 +1179,7 @@ namespace Rebex.TerminalEmulation {
                 tempy = _cursor.Y;
                 _cursor.X = Math.Max(Math.Min(x, _width - 1), 0);
                 _cursor.Y = Math.Max(Math.Min(y, _height - 1), 0);
-                if (_cursorVisible && (int)_buffering <= 0) {
+                if (_cursorVisible && _buffering <= AutoWrapLevel.None) {
                     Invalidate(tempx, tempy + _position, 1, 1);
                     Invalidate(_cursor.X, _cursor.Y + _position, 1, 1);
                 }
@@ -1198,7 +1198,7 @@ namespace Rebex.TerminalEmulation {
                 if ((int)_buffering < 0) throw new TerminalException(TerminalExceptionStatus.ProcessingError, "Cannot perform the operation because the screen buffer is not locked.");
                 invalidStart = _cursor.X;
                 invalidEnd = _cursor.X;
-                if ((int)_buffering < 1) {
+                if (_buffering < AutoWrapLevel.Low) {
                     visible = _cursorVisible;
                     if (visible && (_cursor.X < _width)) {
                         invalidEnd++;
@@ -1234,7 +1234,7 @@ namespace Rebex.TerminalEmulation {
                                     invalidStart = _cursor.X;
                                 }
                             } else if ((_cursor.Y > 0) && _options.BackspaceWraps) {
-                                if ((int)_buffering <= 1) {
+                                if (_buffering <= AutoWrapLevel.Low) {
                                     if (invalidEnd > invalidStart)
                                         Invalidate(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart, 1);
                                     invalidStart = _width - 1;
@@ -1322,7 +1322,7 @@ namespace Rebex.TerminalEmulation {
                     if ((_cursor.X >= _width) && (c == '\n')) {
                         c = '\0';
                     }
-                    if ((int)_buffering <= 1 && invalidEnd >= invalidStart) {
+                    if (_buffering <= AutoWrapLevel.Low && invalidEnd >= invalidStart) {
                         Invalidate(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart + 1, 1);
                     }
                     // Only LF keeps the column. CR, and a wrap by LF at the edge, return to column
@@ -1347,10 +1347,10 @@ namespace Rebex.TerminalEmulation {
                     if (visible && (invalidStart < _width))
                         invalidEnd++;
                 }
-                if (((int)_buffering <= 1) && (invalidEnd > invalidStart)) {
+                if ((_buffering <= AutoWrapLevel.Low) && (invalidEnd > invalidStart)) {
                     Invalidate(invalidStart, _cursor.Y + _position, invalidEnd - invalidStart, 1);
                 }
-                if ((int)_buffering <= 0)
+                if (_buffering <= AutoWrapLevel.None)
                     Update();
             }
         }
@@ -1421,7 +1421,7 @@ namespace Rebex.TerminalEmulation {
                         if ((y < 0) || (y >= _height)) {
                             font.FillCells(hdc, x * charW, y * charH, width, defaultBrush);
                         } else {
-                            bool isCursor = _cursorVisible && (int)_buffering <= 0 && (y == _cursor.Y + _position);
+                            bool isCursor = _cursorVisible && _buffering <= AutoWrapLevel.None && (y == _cursor.Y + _position);
 
                             int selstart = _width;
                             int selend = -1;

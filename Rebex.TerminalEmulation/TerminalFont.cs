@@ -783,9 +783,9 @@ namespace Rebex.TerminalEmulation
 						NativeMethods.ExtTextOut(hdc, x, y, 6, ref rect, ref ch, 1, IntPtr.Zero);
 					}
 
-					// Style bit 4 is underline: two underscores are drawn with the regular font,
+					// Underline: two underscores are drawn with the regular font,
 					// shifted a fifth of the cell left and right, so the stroke covers the cell.
-					if ((styleBits & 4) != 0) {
+					if ((style & FontStyle.Underline) != 0) {
 						// _lastFont is set before switching fonts, so the next draw compares its
 						// style with this value.
 						_lastFont = styleBits;

@@ -230,7 +230,7 @@ namespace Rebex.TerminalEmulation.Decoding
 			}
 			// While control-code display is on, everything except ESC passes through as content,
 			// including C0 and C1 codes.
-			if (_displayControlCodes && _state == DecoderState.Data && ch != '\u001B')
+			if (_displayControlCodes && _state == DecoderState.Data && ch != ESC_CHAR)
 			{
 				return false;
 			}
@@ -246,22 +246,22 @@ namespace Rebex.TerminalEmulation.Decoding
 						{
 						default:
 							return false;
-						case '\u0005':
-						case '\u000e':
-						case '\u000f':
-						case '\u0084':
-						case '\u0085':
-						case '\u008d':
-						case '\u008e':
-						case '\u008f':
+						case ENQ_CHAR:
+						case SO_CHAR:
+						case SI_CHAR:
+						case IND_CHAR:
+						case NEL_CHAR:
+						case RI_CHAR:
+						case SS2_CHAR:
+						case SS3_CHAR:
 							return true;
-						case '\u0090':
+						case DCS_CHAR:
 							_state = DecoderState.DCS;
 							return true;
-						case '\u009b':
+						case CSI_CHAR:
 							_state = DecoderState.CSI;
 							return true;
-						case '\u009d':
+						case OSC_CHAR:
 							_state = DecoderState.OSC;
 							return true;
 						}
@@ -307,14 +307,14 @@ namespace Rebex.TerminalEmulation.Decoding
 						char c = ch;
 						// OSC and DCS strings end on BEL or the 8-bit ST; the 7-bit form ESC '\'
 						// is handled through ST_Finish.
-						if (c == '\a' || c == '\u009c')
+						if (c == BEL_CHAR || c == ST_CHAR)
 						{
 							_state = DecoderState.Data;
 						}
 						return true;
 					}
 					case DecoderState.ST_Finish:
-						if (ch == '\\')
+						if (ch == ST_CHAR2)
 						{
 							_state = DecoderState.Data;
 							return true;
@@ -327,14 +327,14 @@ namespace Rebex.TerminalEmulation.Decoding
 						throw new Rebex.TerminalEmulation.TerminalException(Rebex.TerminalEmulation.TerminalExceptionStatus.InternalErrorTerminalEmulation, string.Format(CultureInfo.InvariantCulture, "Invalid decoder state ({0}).", new object[1] { 500 }));
 					}
 				}
-			case '\0':
+			case NUL_CHAR:
 				return true;
 			// CAN and SUB abort any sequence in progress and are themselves dropped.
-			case '\u0018':
-			case '\u001a':
+			case CAN_CHAR:
+			case SUB_CHAR:
 				Reset();
 				return true;
-			case '\u001b':
+			case ESC_CHAR:
 				// A partial CSI sequence that ESC aborts is dropped too.
 				_lastCsiSequence.Length = 0;
 				// ESC inside OSC or DCS may be the start of the 7-bit string terminator, so it is
@@ -376,13 +376,13 @@ namespace Rebex.TerminalEmulation.Decoding
 			}
 			switch (ch)
 			{
-			case '[':
+			case CSI_CHAR2:
 				_state = DecoderState.CSI;
 				return true;
-			case 'P':
+			case DCS_CHAR2:
 				_state = DecoderState.DCS;
 				return true;
-			case ']':
+			case OSC_CHAR2:
 				_state = DecoderState.OSC;
 				return true;
 			// Any other byte completes a two-character escape, so the byte is dropped too.
@@ -394,7 +394,7 @@ namespace Rebex.TerminalEmulation.Decoding
 
 		private bool ProcessWyseChar(char ch)
 		{
-			if (ch == '\0')
+			if (ch == NUL_CHAR)
 			{
 				return true;
 			}
@@ -405,16 +405,16 @@ namespace Rebex.TerminalEmulation.Decoding
 				{
 				default:
 					return false;
-				case '\u0005':
-				case '\u000e':
-				case '\u000f':
-				case '\u0084':
-				case '\u0085':
-				case '\u008d':
-				case '\u008e':
-				case '\u008f':
+				case ENQ_CHAR:
+				case SO_CHAR:
+				case SI_CHAR:
+				case IND_CHAR:
+				case NEL_CHAR:
+				case RI_CHAR:
+				case SS2_CHAR:
+				case SS3_CHAR:
 					return true;
-				case '\u001b':
+				case ESC_CHAR:
 					_state = DecoderState.EscapeSeen;
 					return true;
 				}
@@ -449,7 +449,7 @@ namespace Rebex.TerminalEmulation.Decoding
 					return true;
 				// ESC F consumes characters up to and including the next CR.
 				case 'F':
-					_awaitingChar = '\r';
+					_awaitingChar = CR_CHAR;
 					_state = DecoderState.AwaitingChar;
 					return true;
 				case 'a':
@@ -462,7 +462,7 @@ namespace Rebex.TerminalEmulation.Decoding
 					return true;
 				// A repeated ESC keeps the escape state, so the next character still starts the
 				// sequence.
-				case '\x001b':
+				case ESC_CHAR:
 					return true;
 				default:
 					_state = ProcessWyseEscape(ch);
