@@ -1286,7 +1286,7 @@ namespace Rebex.TerminalEmulation {
                                 newLine = true;
                                 break;
                             }
-                            int size = (c == '\t' ? (int)((_cursor.X | 7) + 1 - _cursor.X) : 1);
+                            int size = (c == '\t' ? ((_cursor.X | 7) + 1 - _cursor.X) : 1);
                             // Control characters that reach this point are stored as spaces.
                             if (c < ' ')
                                 c = ' ';

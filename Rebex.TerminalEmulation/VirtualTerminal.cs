@@ -260,7 +260,6 @@ namespace Rebex.TerminalEmulation
 				CheckDisposed();
                 
 				_font = value;
-				return;
 			}
 		}
 

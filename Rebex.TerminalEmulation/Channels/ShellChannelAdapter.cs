@@ -109,15 +109,14 @@ namespace Rebex.TerminalEmulation.Channels
 			{
 				char c = '\0';
 				bool skip = false;
-				TextEncodingMode encodingType = this._encodingType;
-				if (encodingType != TextEncodingMode.UTF8)
+				if (this._encodingType != TextEncodingMode.UTF8)
 				{
-					c = this._byteToChar[(int)this._buffer[position]];
+					c = this._byteToChar[this._buffer[position]];
 					position++;
 				}
 				else
 				{
-					int length = (int)this._buffer[position];
+					int length = this._buffer[position];
 					if (length < 128)
 					{
 						c = (char)length;
@@ -197,7 +196,7 @@ namespace Rebex.TerminalEmulation.Channels
 						// bits. For example, U+E01B sends 0x1B unencoded.
 						if (text[i] >= '\ue000' && text[i] <= '\ue0ff')
 						{
-							memoryStream.WriteByte((byte)(text[i] & 'ÿ'));
+							memoryStream.WriteByte((byte)(text[i] & 0xFF));
 						}
 						else
 						{

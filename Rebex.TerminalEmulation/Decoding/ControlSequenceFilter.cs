@@ -238,8 +238,7 @@ namespace Rebex.TerminalEmulation.Decoding
 			{
 			default:
 				{
-					DecoderState state = _state;
-					switch (state)
+					switch (_state)
 					{
 					case DecoderState.Data:
 						switch (ch)
@@ -304,10 +303,9 @@ namespace Rebex.TerminalEmulation.Decoding
 					case DecoderState.OSC:
 					case DecoderState.DCS:
 					{
-						char c = ch;
 						// OSC and DCS strings end on BEL or the 8-bit ST; the 7-bit form ESC '\'
 						// is handled through ST_Finish.
-						if (c == BEL_CHAR || c == ST_CHAR)
+						if (ch == BEL_CHAR || ch == ST_CHAR)
 						{
 							_state = DecoderState.Data;
 						}
@@ -324,7 +322,7 @@ namespace Rebex.TerminalEmulation.Decoding
 						_state = DecoderState.EscapeSeen;
 						return ProcessEscapeChar(ch);
 					default:
-						throw new Rebex.TerminalEmulation.TerminalException(Rebex.TerminalEmulation.TerminalExceptionStatus.InternalErrorTerminalEmulation, string.Format(CultureInfo.InvariantCulture, "Invalid decoder state ({0}).", new object[1] { 500 }));
+						throw new Rebex.TerminalEmulation.TerminalException(Rebex.TerminalEmulation.TerminalExceptionStatus.InternalErrorTerminalEmulation, string.Format(CultureInfo.InvariantCulture, "Invalid decoder state ({0}).", 500));
 					}
 				}
 			case NUL_CHAR:
@@ -488,7 +486,7 @@ namespace Rebex.TerminalEmulation.Decoding
 				}
 				return true;
 			default:
-				throw new Rebex.TerminalEmulation.TerminalException(Rebex.TerminalEmulation.TerminalExceptionStatus.InternalErrorTerminalEmulation, string.Format(CultureInfo.InvariantCulture, "Invalid decoder state ({0}).", new object[1] { 501 }));
+				throw new Rebex.TerminalEmulation.TerminalException(Rebex.TerminalEmulation.TerminalExceptionStatus.InternalErrorTerminalEmulation, string.Format(CultureInfo.InvariantCulture, "Invalid decoder state ({0}).", 501));
 			}
 		}
 
