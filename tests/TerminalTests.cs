@@ -11,7 +11,7 @@ using TdParallelTransportApi;
 using Xunit;
 
 /// <summary>
-/// The terminal's jobs with the local shell stand-in as the remote side.
+/// The terminal's uses with the local shell stand-in as the remote side.
 /// </summary>
 public class TerminalTests
 {
