@@ -696,8 +696,8 @@ namespace Rebex.TerminalEmulation {
                 }
                 int selectionStart = 0;
                 int selectionEnd = 0;
-                int selectionStart2 = 0;
-                int selectionEnd2 = 0;
+                int scrolledSelectionStart = 0;
+                int scrolledSelectionEnd = 0;
                 // If the live screen scrolled while locked, the snapshot is shifted up by the same
                 // count so that rows line up again before comparing. The view is also told to move
                 // its pixels, so unchanged rows need no redraw. At _height or more scrolled rows,
@@ -705,10 +705,10 @@ namespace Rebex.TerminalEmulation {
                 if (_scrolled > 0) {
                     if (_scrolled < _height) {
                         int scrolledStart = _scrolled * _width;
-                        int length1 = (_width * _height) - scrolledStart;
-                        int length2 = _height - _scrolled;
-                        Array.Copy(_original, scrolledStart, _original, 0, length1);
-                        MovePixels(0, _scrolled, _width, length2, 0, 0);
+                        int keptCells = (_width * _height) - scrolledStart;
+                        int keptRows = _height - _scrolled;
+                        Array.Copy(_original, scrolledStart, _original, 0, keptCells);
+                        MovePixels(0, _scrolled, _width, keptRows, 0, 0);
                     }
                     // Selection bounds are taken as linear cell indices before and after
                     // scrolling. A cell whose selected state changed must be redrawn even when its
@@ -716,8 +716,8 @@ namespace Rebex.TerminalEmulation {
                     selectionStart = _selectionStart.Y * _width + _selectionStart.X;
                     selectionEnd = _selectionEnd.Y * _width + _selectionEnd.X;
                     ScrollSelection(_scrolled);
-                    selectionStart2 = _selectionStart.Y * _width + _selectionStart.X;
-                    selectionEnd2 = _selectionEnd.Y * _width + _selectionEnd.X;
+                    scrolledSelectionStart = _selectionStart.Y * _width + _selectionStart.X;
+                    scrolledSelectionEnd = _selectionEnd.Y * _width + _selectionEnd.X;
                 }
                 int index = 0;
                 int offset = _position * _width;
@@ -751,7 +751,7 @@ namespace Rebex.TerminalEmulation {
                             }
                             if (cellIsSame && ((int)_selection >= 0) && (_scrolled > 0)) {
                                 bool isSelection = (selectionStart <= index) && (index <= selectionEnd);
-                                bool wasSelection = (selectionStart2 <= index) && (index <= selectionEnd2);
+                                bool wasSelection = (scrolledSelectionStart <= index) && (index <= scrolledSelectionEnd);
                                 if (isSelection != wasSelection) {
                                     cellIsSame = false;
                                 }
@@ -1523,15 +1523,15 @@ namespace Rebex.TerminalEmulation {
                                         } else if ((x + size < selend) && (x + size >= selstart)) {
                                             break;
                                         }
-                                        TerminalCell cell2;
+                                        TerminalCell nextCell;
                                         if (index >= 0) {
-                                            cell2 = _cells[index + i + size];
+                                            nextCell = _cells[index + i + size];
                                         } else if (x + size >= rowCells.Length) {
-                                            cell2 = _empty[0];
+                                            nextCell = _empty[0];
                                         } else {
-                                            cell2 = rowCells[x + size];
+                                            nextCell = rowCells[x + size];
                                         }
-                                        if (cell2.Character != c || cell2.Underline != cell.Underline || cell2.Blink != cell.Blink || cell2.BackColor != cell.BackColor) {
+                                        if (nextCell.Character != c || nextCell.Underline != cell.Underline || nextCell.Blink != cell.Blink || nextCell.BackColor != cell.BackColor) {
                                             break;
                                         }
                                     }
@@ -1601,9 +1601,9 @@ namespace Rebex.TerminalEmulation {
                 }
                 rows.Insert(0, row);
                 for (int j = rows.Count - 1; j >= 0; j--) {
-                    TerminalCell[] cells2 = (TerminalCell[])rows[j];
-                    for (i = 0; i < cells2.Length; i++) {
-                        char c = cells2[i].Character;
+                    TerminalCell[] rowCells = (TerminalCell[])rows[j];
+                    for (i = 0; i < rowCells.Length; i++) {
+                        char c = rowCells[i].Character;
                         writer.Write(c < ' ' ? ' ' : c);
                     }
                     writer.WriteLine();
@@ -1645,18 +1645,18 @@ namespace Rebex.TerminalEmulation {
                 int currentForeground = -1;
                 ConsoleUnderline currentUnderline = ConsoleUnderline.None;
                 for (int j = rows.Count - 1; j >= 0; j--) {
-                    TerminalCell[] cells2 = (TerminalCell[])rows[j];
-                    for (i = 0; i < cells2.Length; i++) {
-                        if (currentBack != cells2[i].BackColor) {
-                            currentBack = cells2[i].BackColor;
+                    TerminalCell[] rowCells = (TerminalCell[])rows[j];
+                    for (i = 0; i < rowCells.Length; i++) {
+                        if (currentBack != rowCells[i].BackColor) {
+                            currentBack = rowCells[i].BackColor;
                             temp.Add(TerminalPalette.GetSgrParameter(currentBack, false));
                         }
-                        if (currentForeground != cells2[i].ForeColor) {
-                            currentForeground = cells2[i].ForeColor;
+                        if (currentForeground != rowCells[i].ForeColor) {
+                            currentForeground = rowCells[i].ForeColor;
                             temp.Add(TerminalPalette.GetSgrParameter(currentForeground, true));
                         }
-                        if (currentUnderline != cells2[i].Underline) {
-                            currentUnderline = cells2[i].Underline;
+                        if (currentUnderline != rowCells[i].Underline) {
+                            currentUnderline = rowCells[i].Underline;
                             switch (currentUnderline) {
                                 case ConsoleUnderline.None:
                                     temp.Add(24);
@@ -1677,7 +1677,7 @@ namespace Rebex.TerminalEmulation {
                             writer.Write("m");
                             temp.Clear();
                         }
-                        char c = cells2[i].Character;
+                        char c = rowCells[i].Character;
                         writer.Write(c < ' ' ? ' ' : c);
                     }
                     if (j == 0) {
@@ -1685,7 +1685,7 @@ namespace Rebex.TerminalEmulation {
                     } else {
                         // A trailing backspace is written after non-empty rows before the line
                         // break.
-                        writer.Write("\x001b[m{0}\r\n", cells2.Length == 0 ? "" : "\b");
+                        writer.Write("\x001b[m{0}\r\n", rowCells.Length == 0 ? "" : "\b");
                     }
                     // Colours and underline are reset after every row because each row ends with
                     // an SGR reset, so the next row repeats them.
@@ -1732,13 +1732,13 @@ namespace Rebex.TerminalEmulation {
                 int currentForeground = 0;
                 ConsoleUnderline currentUnderline = ConsoleUnderline.None;
                 for (int j = rows.Count - 1; j >= 0; j--) {
-                    TerminalCell[] cells2 = (TerminalCell[])rows[j];
-                    for (i = 0; i < cells2.Length; i++) {
+                    TerminalCell[] rowCells = (TerminalCell[])rows[j];
+                    for (i = 0; i < rowCells.Length; i++) {
                         // The first cell of the document forces the opening span, so every cell is
                         // inside a styled span.
-                        if (currentBack != cells2[i].BackColor || currentForeground != cells2[i].ForeColor || newline) {
-                            currentBack = cells2[i].BackColor;
-                            currentForeground = cells2[i].ForeColor;
+                        if (currentBack != rowCells[i].BackColor || currentForeground != rowCells[i].ForeColor || newline) {
+                            currentBack = rowCells[i].BackColor;
+                            currentForeground = rowCells[i].ForeColor;
                             if (!newline) {
                                 if (currentUnderline != ConsoleUnderline.None) {
                                     currentUnderline = ConsoleUnderline.None;
@@ -1750,16 +1750,16 @@ namespace Rebex.TerminalEmulation {
                             System.Drawing.Color back = _palette.GetColor(currentBack);
                             writer.Write("<span style=\"background-color: #{0:x2}{1:x2}{2:x2}; color: #{3:x2}{4:x2}{5:x2}\">", back.R, back.G, back.B, foreground.R, foreground.G, foreground.B);
                         }
-                        if (currentUnderline != cells2[i].Underline || newline) {
+                        if (currentUnderline != rowCells[i].Underline || newline) {
                             if (!newline && currentUnderline != ConsoleUnderline.None) {
                                 writer.Write("</u>");
                             }
-                            currentUnderline = cells2[i].Underline;
+                            currentUnderline = rowCells[i].Underline;
                             if (currentUnderline != ConsoleUnderline.None) {
                                 writer.Write("<u>");
                             }
                         }
-                        char c = cells2[i].Character;
+                        char c = rowCells[i].Character;
                         if (c <= ' ') {
                             writer.Write("&nbsp;");
                         } else {

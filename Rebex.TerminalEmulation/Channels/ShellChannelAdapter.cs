@@ -75,12 +75,12 @@ namespace Rebex.TerminalEmulation.Channels
 			this._encoding = this._options.Encoding;
 			if (EncodingHelper.IsSingleByte(this._encoding))
 			{
-				byte[] array = new byte[256];
+				byte[] allBytes = new byte[256];
 				for (int i = 0; i < 256; i++)
 				{
-					array[i] = (byte)i;
+					allBytes[i] = (byte)i;
 				}
-				this._encoding.GetChars(array, 0, 256, this._byteToChar, 0);
+				this._encoding.GetChars(allBytes, 0, 256, this._byteToChar, 0);
 				this._encodingType = TextEncodingMode.EightBit;
 				return;
 			}
@@ -187,7 +187,7 @@ namespace Rebex.TerminalEmulation.Channels
 			}
 			if (this._options.FunctionKeysMode == FunctionKeysMode.Pick)
 			{
-				byte[] array = new byte[4];
+				byte[] charBytes = new byte[4];
 				using (MemoryStream memoryStream = new MemoryStream(4))
 				{
 					for (int i = 0; i < text.Length; i++)
@@ -200,8 +200,8 @@ namespace Rebex.TerminalEmulation.Channels
 						}
 						else
 						{
-							int count = this._options.Encoding.GetBytes(text, i, 1, array, 0);
-							memoryStream.Write(array, 0, count);
+							int count = this._options.Encoding.GetBytes(text, i, 1, charBytes, 0);
+							memoryStream.Write(charBytes, 0, count);
 						}
 					}
 					// GetBuffer may be longer than what was written, so Length bounds the send.
