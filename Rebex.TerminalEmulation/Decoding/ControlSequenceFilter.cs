@@ -282,14 +282,14 @@ namespace Rebex.TerminalEmulation.Decoding
 							{
 								// SGR parameters are matched as whole fields without the final
 								// 'm': for "10;11m" the fields are "10" and "11".
-								string[] array = _lastCsiSequence.ToString(0, _lastCsiSequence.Length - 1).Split(';');
-								for (int i = 0; i < array.Length; i++)
+								string[] sgrParameters = _lastCsiSequence.ToString(0, _lastCsiSequence.Length - 1).Split(';');
+								for (int i = 0; i < sgrParameters.Length; i++)
 								{
-									if (array[i] == "10")
+									if (sgrParameters[i] == "10")
 									{
 										_displayControlCodes = false;
 									}
-									if (array[i] == "11" || array[i] == "12")
+									if (sgrParameters[i] == "11" || sgrParameters[i] == "12")
 									{
 										_displayControlCodes = true;
 									}
