@@ -56,7 +56,7 @@ namespace Rebex.TerminalEmulation
 		private SavedCursor _saved;
 
 		/// <summary>
-		/// Returns the parser to its initial state; called when the options change.
+		/// Returns the parser to its initial state; called when the options change and on a full reset.
 		/// </summary>
 		private void ResetParser()
 		{
@@ -749,7 +749,7 @@ namespace Rebex.TerminalEmulation
 			_saved = new SavedCursor();
 			_saved.Foreground = 7;
 			_lineDrawingG0 = _lineDrawingG1 = _shiftOut = false;
-			_applicationCursorKeys = _options.CursorKeyMode == CursorKeyMode.Application;
+			ResetParser();
 			_applicationKeypad = false;
 			_console.SetBufferMode(ScreenBufferMode.Normal, false);
 			_console.SetScrollRegion(-1, -1);
