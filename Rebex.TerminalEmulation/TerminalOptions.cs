@@ -133,14 +133,6 @@ namespace Rebex.TerminalEmulation
 		}
 
 		/// <summary>
-		/// Gets the palette index used for the specified color of the custom color scheme.
-		/// </summary>
-		public int GetSchemeColor(SchemeColorName name)
-		{
-			return _schemeColors[(int)name];
-		}
-
-		/// <summary>
 		/// Sets the palette index (0-255) used for the specified color of the custom color scheme.
 		/// </summary>
 		public void SetSchemeColor(SchemeColorName name, int paletteIndex)

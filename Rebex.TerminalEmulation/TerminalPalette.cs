@@ -1,6 +1,6 @@
-using System;
 using System.Drawing;
 using System.Globalization;
+using Rebex.TerminalEmulation.Utilities;
 
 namespace Rebex.TerminalEmulation
 {
@@ -60,7 +60,7 @@ namespace Rebex.TerminalEmulation
 		public void SetColor(int index, Color color)
 		{
 			if (index < 0 || index > 255)
-				throw new ArgumentOutOfRangeException("index", index, "Argument is out of range of valid values.");
+				throw ExceptionUtility.ArgumentOutOfRange("index", index, "Argument is out of range of valid values.");
 			_colors[index] = color;
 		}
 
