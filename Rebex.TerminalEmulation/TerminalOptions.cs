@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Text;
+using Rebex.TerminalEmulation.Utilities;
 
 namespace Rebex.TerminalEmulation
 {
@@ -138,7 +139,7 @@ namespace Rebex.TerminalEmulation
 		public void SetSchemeColor(SchemeColorName name, int paletteIndex)
 		{
 			if (paletteIndex < 0 || paletteIndex > 255)
-				throw new ArgumentOutOfRangeException("paletteIndex", paletteIndex, "Argument is out of range of valid values.");
+				throw ExceptionUtility.ArgumentOutOfRange("paletteIndex", paletteIndex, "Argument is out of range of valid values.");
 			_schemeColors[(int)name] = paletteIndex;
 		}
 
